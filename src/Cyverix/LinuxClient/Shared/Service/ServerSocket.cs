@@ -1,0 +1,83 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Mono.Unix;
+using Shared.Base.Stream.Interfaces;
+using Shared.Debug;
+using Shared.Openssl;
+using Shared.Service.Interfaces;
+
+namespace Cyverix.LinuxClient.Shared.Service
+{
+    /// <summary>
+    /// Serves a single fixed socket path, with a lock file held open for the object's lifetime.
+    /// </summary>
+    public class ServerSocket : ICommunicationServer, IDisposable
+    {
+        private readonly string _lockfile = "/var/run/evsatix/evsatix.lock";
+
+        private readonly string _unixFile = "/var/run/evsatix/evsatix.sock";
+
+        private readonly Stream _locker;
+
+        private Socket _listenSocket;
+
+        public event ConnectionOpenDelegate OnConnectionOpen;
+
+        public ServerSocket()
+        {
+            try
+            {
+                // OpenWrite takes no exclusive lock, so the open handle alone does not stop a
+                // second instance.
+                _locker = File.OpenWrite(_lockfile);
+            }
+            catch
+            {
+                Log.Fatal("Unable to create lock file");
+                throw;
+            }
+        }
+
+        public void Start()
+        {
+            EndPoint endPoint = new UnixEndPoint(_unixFile);
+            // Removes a leftover socket file so Bind does not fail with address in use.
+            if (File.Exists(_unixFile))
+            {
+                File.Delete(_unixFile);
+            }
+
+            _listenSocket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+            _listenSocket.Bind(endPoint);
+            _listenSocket.Listen(100);
+            _listenSocket.BeginAccept(OnNewConnection, _listenSocket);
+        }
+
+        private void OnNewConnection(IAsyncResult ar)
+        {
+            Socket socket = (Socket)ar.AsyncState;
+            Socket socket2 = socket.EndAccept(ar);
+            SocketCommunication socketCommunication = new SocketCommunication(socket2, "Server connection");
+            this.OnConnectionOpen?.Invoke(socketCommunication);
+            // Re-arms the accept only after the event handler returns, so a slow handler delays
+            // the next accept.
+            _listenSocket.BeginAccept(OnNewConnection, _listenSocket);
+        }
+
+        public void Dispose()
+        {
+            // The socket file is deleted after the listener closes, and the lock file is deleted
+            // last.
+            _listenSocket?.Close();
+            if (File.Exists(_unixFile))
+            {
+                File.Delete(_unixFile);
+            }
+
+            _locker.Close();
+            File.Delete(_lockfile);
+        }
+    }
+}
