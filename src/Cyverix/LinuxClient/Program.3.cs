@@ -15,6 +15,7 @@ using Shared.Unix.Headless;
 using Cyverix.LinuxClient.Config;
 using Cyverix.LinuxClient.Shared;
 using Cyverix.LinuxClient.Shared.Service;
+using Cyverix.OsxClient.Shared;
 
 namespace Cyverix.LinuxClient;
 
@@ -59,6 +60,7 @@ public class ApplicationContext
 			// The file is reloaded before the storage and settings manager are built on it, so
 			// both see its current contents.
 			configFile.Reload();
+			SignalProcessThread.StartSignalProcessThread(configFile);
 			ServiceSecureStorage secureStorage = new ServiceSecureStorage(_applicationSettings, configFile);
 			ClientType clientType = ClientType.Service;
 			// Connector takes priority over the plain Service type when both apply.

@@ -2,9 +2,6 @@ using System.Diagnostics;
 using System.Security.Cryptography.X509Certificates;
 using CommandLine;
 using Cyverix.LinuxClient.Config;
-using Cyverix.LinuxClient.Driver;
-using Cyverix.LinuxClient.Logic.Device;
-using Cyverix.LinuxClient.Logic.Ssl;
 using Cyverix.LinuxClient.Resources;
 using Cyverix.LinuxClient.Shared;
 

@@ -1,6 +1,6 @@
 using System.Threading;
 using Shared.Debug;
-using Shared.Unix.Headless;
+using Cyverix.LinuxClient.Shared;
 using Mono.Unix;
 using Mono.Unix.Native;
 

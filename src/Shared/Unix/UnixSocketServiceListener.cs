@@ -4,7 +4,6 @@ using Shared.Base.Stream;
 using Shared.Base.Stream.Interfaces;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Service;
-using Shared.Log;
 using Mono.Unix;
 using Mono.Unix.Native;
 

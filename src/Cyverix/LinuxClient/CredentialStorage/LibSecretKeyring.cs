@@ -218,7 +218,7 @@ namespace Cyverix.LinuxClient.CredentialStorage
         /// item and all later ones in the keyring. Items without an id, or with an empty secret,
         /// are deleted without being returned.
         /// </summary>
-        public IEnumerable<(string certificateID, string certificateData)> GetAndDeleteProfileConfigurations()
+        public IEnumerable<(string configuringCollectiveIdentifier, string data)> GetAndDeleteProfileConfigurations()
         {
             var items = GetItemsOfSchemaAsync(_secretKeyring, ProfileConfigurationSchema).Result;
 

@@ -49,7 +49,7 @@ namespace Cyverix.LinuxClient.CredentialStorage
             return null;
         }
 
-        public IEnumerable<(string certificateID, string certificateData)> GetAndDeleteProfileConfigurations()
+        public IEnumerable<(string configuringCollectiveIdentifier, string data)> GetAndDeleteProfileConfigurations()
         {
             return _profileConfigurations.Take(_profileConfigurations.Count).Select(x => (x.Key, x.Value));
         }
@@ -124,7 +124,7 @@ namespace Cyverix.LinuxClient.CredentialStorage
             // Dictionary lookups throw on a null key, so a null ID is handled here first.
             if (id == null)
             {
-                Shared.Debug.Log.Info("Cannot load OIDC refresh token with null ID.");
+                global::Shared.Debug.Log.Info("Cannot load OIDC refresh token with null ID.");
                 return null;
             }
 

@@ -276,19 +276,19 @@ namespace Cyverix.LinuxClient.Shared
                 {
                     //User pressed cancel
                     case CKR.CKR_FUNCTION_CANCELED:
-                        throw new CryptographicException(Shared.Client.Resources.DisplayMessages.CertificateCancelled);
+                        throw new CryptographicException(global::Shared.Client.Resources.DisplayMessages.CertificateCancelled);
                     // A PIN of the wrong length is reported the same as a wrong PIN.
                     case CKR.CKR_PIN_LEN_RANGE:
                     case CKR.CKR_PIN_INCORRECT:
-                        throw new CryptographicException(Shared.Client.Resources.DisplayMessages
+                        throw new CryptographicException(global::Shared.Client.Resources.DisplayMessages
                             .CertificatePinNotValid);
                     case CKR.CKR_DEVICE_MEMORY:
                     case CKR.CKR_HOST_MEMORY:
-                        throw new CryptographicException(Shared.Client.Resources.DisplayMessages
+                        throw new CryptographicException(global::Shared.Client.Resources.DisplayMessages
                             .CertificateGeneralError);
                 }
                 Log.Error("Pkcs11 error: " + e.Message);
-                throw new CryptographicException(Shared.Client.Resources.DisplayMessages
+                throw new CryptographicException(global::Shared.Client.Resources.DisplayMessages
                     .CertificateGeneralError);
             }
 

@@ -1,5 +1,6 @@
 using Shared.Base.Stream.Interfaces;
 using Shared.Service.Interfaces;
+using Cyverix.LinuxClient.Shared.Service;
 
 namespace Shared.Unix.Headless;
 

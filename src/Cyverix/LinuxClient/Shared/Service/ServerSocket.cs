@@ -5,19 +5,20 @@ using System.Net.Sockets;
 using Mono.Unix;
 using Shared.Base.Stream.Interfaces;
 using Shared.Debug;
-using Shared.Openssl;
+using Shared.Ssl;
 using Shared.Service.Interfaces;
 
 namespace Cyverix.LinuxClient.Shared.Service
 {
     /// <summary>
-    /// Serves a single fixed socket path, with a lock file held open for the object's lifetime.
+    /// Serves evsatix.sock in its working directory, with evsatix.lock there held open for the
+    /// object's lifetime.
     /// </summary>
     public class ServerSocket : ICommunicationServer, IDisposable
     {
-        private readonly string _lockfile = "/var/run/evsatix/evsatix.lock";
+        private readonly string _lockfile;
 
-        private readonly string _unixFile = "/var/run/evsatix/evsatix.sock";
+        private readonly string _unixFile;
 
         private readonly Stream _locker;
 
@@ -25,8 +26,11 @@ namespace Cyverix.LinuxClient.Shared.Service
 
         public event ConnectionOpenDelegate OnConnectionOpen;
 
-        public ServerSocket()
+        public ServerSocket(string workingDirectory = null)
         {
+            workingDirectory ??= "/var/run/evsatix";
+            _lockfile = Path.Combine(workingDirectory, "evsatix.lock");
+            _unixFile = Path.Combine(workingDirectory, "evsatix.sock");
             try
             {
                 // OpenWrite takes no exclusive lock, so the open handle alone does not stop a

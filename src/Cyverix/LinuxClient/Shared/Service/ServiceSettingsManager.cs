@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
@@ -124,6 +125,12 @@ namespace Cyverix.LinuxClient.Shared.Service
 
         public bool HasPendingVersionUpdate { get; set; }
 
+        public virtual IReadOnlyList<string> ProfilesControlledByAdminCollectives
+        {
+            get => new List<string>();
+            set { }
+        }
+
 
         public ServiceSettingsManager(FileConfigurator fileConfigurator)
         {
@@ -169,7 +176,7 @@ namespace Cyverix.LinuxClient.Shared.Service
             return new Credentials(username, text);
         }
 
-        public SecureCertificate GetAuthenticationCert()
+        public virtual SecureCertificate GetAuthenticationCert()
         {
             string path = _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier,
                 FileConfigurator.AuthenticationCertificatePathIdentifier);

@@ -1,0 +1,28 @@
+using Shared.Client.App.Interfaces;
+using Shared.Client.Tokens;
+using Cyverix.LinuxClient.Config;
+
+namespace Cyverix.LinuxClient.Shared.Service
+{
+    /// <summary>
+    /// The headless service keeps its credentials in the config file's Credentials section.
+    /// </summary>
+    public class ServiceSecureStorage : ISecureStorage
+    {
+        private readonly ApplicationSettings _applicationSettings;
+        private readonly FileConfigurator _fileConfigurator;
+
+        public ServiceSecureStorage(ApplicationSettings applicationSettings, FileConfigurator fileConfigurator)
+        {
+            _applicationSettings = applicationSettings;
+            _fileConfigurator = fileConfigurator;
+        }
+
+        public Credentials FetchCredentials()
+        {
+            return new Credentials(
+                _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier, FileConfigurator.UsernameIdentifier),
+                _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier, FileConfigurator.PasswordIdentifier));
+        }
+    }
+}
