@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Xunit;
 
@@ -12,6 +13,19 @@ namespace LinuxClient.Tests;
 /// </summary>
 internal static class TestHost
 {
+    /// <summary>
+    /// The settings classes read HOME and the XDG folders once, so the whole test run gets its own.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void UseTemporaryHome()
+    {
+        var home = TempDir();
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
+        Environment.SetEnvironmentVariable("XDG_CACHE_HOME", Path.Combine(home, ".cache"));
+    }
+
     public static string TempDir()
     {
         var dir = Path.Combine(Path.GetTempPath(), "evsatix-test-" + Guid.NewGuid().ToString("N"));
@@ -72,12 +86,19 @@ internal static class TestHost
     /// </summary>
     public static string Ask(Socket socket, string line)
     {
-        socket.Send(Encoding.UTF8.GetBytes(line + "\n"));
         var answer = new StringBuilder();
         var buffer = new byte[1];
-        while (socket.Receive(buffer) == 1 && buffer[0] != '\n')
+        try
         {
-            answer.Append((char)buffer[0]);
+            socket.Send(Encoding.UTF8.GetBytes(line + "\n"));
+            while (socket.Receive(buffer) == 1 && buffer[0] != '\n')
+            {
+                answer.Append((char)buffer[0]);
+            }
+        }
+        catch (SocketException)
+        {
+            return null;
         }
         return buffer[0] == '\n' ? answer.ToString() : null;
     }

@@ -263,9 +263,12 @@ public abstract class ConfigFile
     /// <param name="key">The key of the value to obtain and delete.</param>
     public void RemoveValue(string key)
     {
-        // Removes from the loaded snapshot without reopening, then writes that snapshot.
+        // Removes from the loaded snapshot without reopening, then writes that snapshot and
+        // reruns PostOpen, since the save recreates the file.
         _configurationFile?.AppSettings.Settings.Remove(key);
         _configurationFile?.Save();
+        if (_configurationFile != null)
+            PostOpen(_configurationFile);
     }
 
     /// <summary>

@@ -140,8 +140,8 @@ namespace Cyverix.LinuxClient.Shared
 		}
 		public Uri ControllerUrl
 		{
-			// Reading has a side effect: a stored value that is not a well-formed URI is reset to
-			// "" and null is returned.
+			// Reading has a side effect: a stored value that is not a well-formed absolute URI is
+			// reset to "" and null is returned.
 			get
 			 {
 				var value = _userSettings.GetValue(ControllerUrlPref);
@@ -149,7 +149,7 @@ namespace Cyverix.LinuxClient.Shared
 				{
 					return null;
 				}
-				if(Uri.IsWellFormedUriString(value, UriKind.RelativeOrAbsolute))
+				if(Uri.IsWellFormedUriString(value, UriKind.Absolute))
 				{
 					return new Uri(value);	
 				}
