@@ -1,3 +1,4 @@
+using Cyverix.LinuxClient.CredentialStorage;
 using Mono.Unix.Native;
 using Xunit;
 
@@ -25,7 +26,7 @@ public class ProgramTests
     {
         Directory.CreateDirectory(Path.GetDirectoryName(DesktopSocket));
         var home = TestHost.TempDir();
-        var process = TestHost.Start("-t /nonexistent/driver.sock", home);
+        var process = TestHost.Start("-t /nonexistent/driver.sock", home, ("DBUS_SESSION_BUS_ADDRESS", new SessionBus().Address));
         TestHost.WaitFor(() => File.Exists(DesktopSocket));
         var stat = new Stat();
         Syscall.stat(DesktopSocket, out stat);
@@ -45,6 +46,30 @@ public class ProgramTests
         Assert.False(File.Exists(DesktopSocket));
         Assert.Contains("secrets are kept in memory only", output);
         Assert.Contains("Starting client of type Undefined", File.ReadAllText(Path.Combine(home, ".evsatix", "log", "log.log")));
+    }
+
+    [Fact]
+    public void DesktopModeFetchesTheUserFromGnomeKeyring()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(DesktopSocket));
+        var home = TestHost.TempDir();
+        Directory.CreateDirectory(Path.Combine(home, ".local/share/evsatixsdp-service"));
+        File.WriteAllText(Path.Combine(home, ".local/share/evsatixsdp-service/application.data"),
+            "<configuration><appSettings><add key=\"Username\" value=\"alice\" /></appSettings></configuration>");
+        Directory.CreateDirectory(Path.Combine(home, ".config/evsatixsdp-service"));
+        File.WriteAllText(Path.Combine(home, ".config/evsatixsdp-service/user.settings"),
+            "<configuration><appSettings><add key=\"keyring\" value=\"Gnome\" /></appSettings></configuration>");
+        _ = SessionBus.Shared;
+        Assert.True(LibSecretKeyring.TryOpen("EvsaTix", out var keyring));
+        keyring.StorePassword("alice", "secret");
+
+        var process = TestHost.Start("-t /nonexistent/driver.sock", home, ("DBUS_SESSION_BUS_ADDRESS", SessionBus.Shared.Address));
+        TestHost.WaitFor(() => File.Exists(DesktopSocket));
+        using (var ui = TestHost.Connect(DesktopSocket))
+        {
+            Assert.Equal("Disconnected controller= user=alice driver=disconnected", TestHost.Ask(ui, "status"));
+        }
+        Assert.Contains("Using gnome-keyring", TestHost.Finish(process));
     }
 
     [Fact]

@@ -28,7 +28,7 @@ namespace Cyverix.LinuxClient.CredentialStorage
 
         public List<string> FindProfiles()
         {
-            return _profiles.Values.ToList();
+            return _profiles.Keys.ToList();
         }
 
         public string LoadPassword(string id)
@@ -51,7 +51,10 @@ namespace Cyverix.LinuxClient.CredentialStorage
 
         public IEnumerable<(string configuringCollectiveIdentifier, string data)> GetAndDeleteProfileConfigurations()
         {
-            return _profileConfigurations.Take(_profileConfigurations.Count).Select(x => (x.Key, x.Value));
+            // Copied before clearing, so each configuration is returned only once.
+            var configurations = _profileConfigurations.Select(x => (x.Key, x.Value)).ToList();
+            _profileConfigurations.Clear();
+            return configurations;
         }
 
         public void RemoveCertificate(string id, string type)
