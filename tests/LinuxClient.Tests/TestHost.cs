@@ -111,3 +111,25 @@ internal static class TestHost
         return socket;
     }
 }
+
+/// <summary>
+/// Collects what the program logs while it is installed as the log target.
+/// </summary>
+internal class LogCapture : global::Shared.Debug.Interfaces.ILogTarget
+{
+    public LogCapture(global::Shared.Debug.LogLevel level = global::Shared.Debug.LogLevel.Info)
+    {
+        global::Shared.Debug.Log.Logger = this;
+        global::Shared.Debug.Log.Level = level;
+    }
+
+    public List<string> Lines { get; } = new();
+
+    public void Log(DateTime time, global::Shared.Debug.LogLevel level, string output)
+    {
+        lock (Lines)
+        {
+            Lines.Add($"[{level}] {output}");
+        }
+    }
+}

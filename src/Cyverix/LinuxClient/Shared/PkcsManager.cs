@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -37,6 +38,13 @@ namespace Cyverix.LinuxClient.Shared
     public class PkcsManager
     {
         private readonly string _library;
+
+        static PkcsManager()
+        {
+            // Pkcs11Interop imports dlopen from "libdl", which glibc ships only as libdl.so.2.
+            NativeLibrary.SetDllImportResolver(typeof(Pkcs11InteropFactories).Assembly, (name, assembly, path) =>
+                name == "libdl" ? NativeLibrary.Load("libdl.so.2") : IntPtr.Zero);
+        }
 
         public PkcsManager(string library)
         {
@@ -161,6 +169,8 @@ namespace Cyverix.LinuxClient.Shared
                         if (!slotInfo.SlotFlags.TokenPresent) continue;
 
                         ITokenInfo tokenInfo = slot.GetTokenInfo();
+                        // A blank token cannot be opened (CKR_TOKEN_NOT_RECOGNIZED) and holds nothing.
+                        if (!tokenInfo.TokenFlags.TokenInitialized) continue;
 
                         // A read-only session with no login is enough to read public certificate
                         // objects.
@@ -179,10 +189,10 @@ namespace Cyverix.LinuxClient.Shared
                     }
                 }
             }
-            catch (DllNotFoundException)
+            catch (Exception e) when (e is DllNotFoundException || e is UnmanagedException)
             {
-                // Only a missing module is logged here; it is rethrown, and other errors pass up
-                // unlogged.
+                // Only a missing module (Pkcs11Interop reports a failed dlopen as UnmanagedException)
+                // is logged here; it is rethrown, and other errors pass up unlogged.
                 Log.Error("Failed to load pkcs11 library at: " + _library);
                 throw;
             }
@@ -208,6 +218,8 @@ namespace Cyverix.LinuxClient.Shared
                         if (!slotInfo.SlotFlags.TokenPresent) continue;
 
                         ITokenInfo tokenInfo = slot.GetTokenInfo();
+                        // A blank token cannot be opened (CKR_TOKEN_NOT_RECOGNIZED) and holds nothing.
+                        if (!tokenInfo.TokenFlags.TokenInitialized) continue;
 
 
                         // The session is opened read-write here, while the certificate listing
@@ -263,7 +275,7 @@ namespace Cyverix.LinuxClient.Shared
                     }
                 }
             }
-            catch (DllNotFoundException)
+            catch (Exception e) when (e is DllNotFoundException || e is UnmanagedException)
             {
                 Log.Error("Failed to load pkcs11 library at: " + _library);
                 throw;
