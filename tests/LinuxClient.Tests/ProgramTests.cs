@@ -109,6 +109,8 @@ public class ProgramTests
         var output = TestHost.Finish(process);
         Assert.Equal(0, process.ExitCode);
         Assert.Contains("Reloading configuration", output);
+        Assert.Contains("Reloading configuration", File.ReadAllText("/var/log/evsatix-headless/headless.log"));
+        Assert.DoesNotMatch(@"^\d{4}-", output);
         Assert.DoesNotContain("Service stopping", output);
         Assert.False(File.Exists("/var/run/evsatix/evsatix.sock"));
         Assert.False(File.Exists("/var/run/evsatix/evsatix.lock"));

@@ -8,13 +8,16 @@ public class SysLog
 	: ILogTarget,
 		IDisposable
 {
+	/// <summary>
+	/// The bit values of syslog.h's LOG_PERROR, LOG_CONS, LOG_PID, LOG_NDELAY and LOG_ODELAY.
+	/// </summary>
 	public enum SyslogOptions
 	{
-		Error,
-		Cons,
-		Pid,
-		Ndelay,
-		Odelay
+		Error = 0x20,
+		Cons = 0x02,
+		Pid = 0x01,
+		Ndelay = 0x08,
+		Odelay = 0x04
 	}
 
 	public enum SyslogFacility
@@ -71,7 +74,8 @@ public class SysLog
 		// openlog keeps the ident pointer rather than copying the text, so the identifier goes
 		// into unmanaged memory that outlives this constructor.
 		nint ident = Marshal.StringToHGlobalAnsi(identifier);
-		openlog(ident, SyslogOptions.Pid, SyslogFacility.Local1);
+		// syslog.h's facility values are these codes shifted left by three (LOG_LOCAL1 is 17 << 3).
+		openlog(ident, SyslogOptions.Pid, (SyslogFacility)((int)SyslogFacility.Local1 << 3));
 	}
 
 	public void Dispose()

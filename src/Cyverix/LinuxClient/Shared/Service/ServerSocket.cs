@@ -62,12 +62,19 @@ namespace Cyverix.LinuxClient.Shared.Service
         private void OnNewConnection(IAsyncResult ar)
         {
             Socket socket = (Socket)ar.AsyncState;
-            Socket socket2 = socket.EndAccept(ar);
-            SocketCommunication socketCommunication = new SocketCommunication(socket2, "Server connection");
-            this.OnConnectionOpen?.Invoke(socketCommunication);
-            // Re-arms the accept only after the event handler returns, so a slow handler delays
-            // the next accept.
-            _listenSocket.BeginAccept(OnNewConnection, _listenSocket);
+            try
+            {
+                Socket socket2 = socket.EndAccept(ar);
+                SocketCommunication socketCommunication = new SocketCommunication(socket2, "Server connection");
+                this.OnConnectionOpen?.Invoke(socketCommunication);
+                // Re-arms the accept only after the event handler returns, so a slow handler delays
+                // the next accept.
+                _listenSocket.BeginAccept(OnNewConnection, _listenSocket);
+            }
+            catch (Exception e) when (e is ObjectDisposedException || e is SocketException)
+            {
+                // Dispose closed the listening socket, which ends the accept loop.
+            }
         }
 
         public void Dispose()
