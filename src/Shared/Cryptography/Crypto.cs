@@ -15,6 +15,12 @@ public static class Crypto
 	private const int NonceSize = 12;
 	private const int TagSize = 16;
 
+	/// <summary>
+	/// This machine and user, read once; each key name derives its own key from it.
+	/// </summary>
+	private static readonly byte[] MachineSecret = Encoding.UTF8.GetBytes(
+		(File.Exists("/etc/machine-id") ? File.ReadAllText("/etc/machine-id").Trim() : Environment.MachineName) + "/" + Environment.UserName);
+
 	public static string Encrypt(string value, string keyName)
 	{
 		var plain = Encoding.UTF8.GetBytes(value ?? "");
@@ -45,8 +51,6 @@ public static class Crypto
 
 	private static byte[] DeriveKey(string keyName)
 	{
-		var machine = File.Exists("/etc/machine-id") ? File.ReadAllText("/etc/machine-id").Trim() : Environment.MachineName;
-		return HKDF.DeriveKey(HashAlgorithmName.SHA256, Encoding.UTF8.GetBytes(machine + "/" + Environment.UserName), 32,
-			Encoding.UTF8.GetBytes("evsatix-settings"), Encoding.UTF8.GetBytes(keyName));
+		return HKDF.DeriveKey(HashAlgorithmName.SHA256, MachineSecret, 32, Encoding.UTF8.GetBytes("evsatix-settings"), Encoding.UTF8.GetBytes(keyName));
 	}
 }

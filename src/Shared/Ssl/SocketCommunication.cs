@@ -5,7 +5,7 @@ using Shared.Base.Stream.Interfaces;
 namespace Shared.Ssl;
 
 /// <summary>
-/// A named socket connection; timeoutSeconds bounds each send and receive (0 waits for ever).
+/// A named socket connection; once connected, timeoutSeconds bounds each receive (0 waits for ever).
 /// </summary>
 public class SocketCommunication(Socket socket, int timeoutSeconds, string name) : ICommunication
 {
@@ -27,13 +27,6 @@ public class SocketCommunication(Socket socket, int timeoutSeconds, string name)
 
 	public void Dispose()
 	{
-		if (_stream != null)
-		{
-			_stream.Dispose();
-		}
-		else
-		{
-			socket.Dispose();
-		}
+		socket.Dispose();
 	}
 }

@@ -85,7 +85,7 @@ public class KWalletKeyring : ILinuxKeyring
         _wallet.removeEntryAsync(_handle, _applicationName, key, _applicationName).Wait();
     }
 
-    private IEnumerable<string> IdsOf(string kind)
+    private List<string> IdsOf(string kind)
     {
         return _wallet.entryListAsync(_handle, _applicationName, _applicationName).Result
             .Where(key => key.StartsWith(kind)).Select(key => key.Substring(kind.Length)).ToList();
@@ -104,7 +104,7 @@ public class KWalletKeyring : ILinuxKeyring
 
     public void RemoveCertificate(string id, string type) => Remove(Certificate + ILinuxKeyring.CertKey(id, type));
 
-    public List<string> FindProfiles() => IdsOf(Profile).ToList();
+    public List<string> FindProfiles() => IdsOf(Profile);
 
     public string LoadProfile(string id) => Read(Profile + id);
 

@@ -9,12 +9,10 @@ namespace Cyverix.LinuxClient.Shared.Service
     /// </summary>
     public class ServiceSecureStorage : ISecureStorage
     {
-        private readonly ApplicationSettings _applicationSettings;
         private readonly FileConfigurator _fileConfigurator;
 
         public ServiceSecureStorage(ApplicationSettings applicationSettings, FileConfigurator fileConfigurator)
         {
-            _applicationSettings = applicationSettings;
             _fileConfigurator = fileConfigurator;
         }
 
