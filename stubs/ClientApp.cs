@@ -1,6 +1,6 @@
 // Stand-in for the SDP client core's application, UI link and service parts (Shared.Client.*).
-// No sign-in is made: the client reads its controller, user and driver link at start and answers
-// every line from a UI with one status line built from them.
+// No sign-in is made: the client reads its controller, user, certificates and driver link at
+// start and answers every line from a UI with one status line built from them.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,6 +19,7 @@ using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Service;
+using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.FIDO2;
 using Shared.Service.Interfaces;
@@ -65,8 +66,8 @@ namespace Shared.Client.App
 			using var signals = ExitSignals.Register(exit);
 			_listener = listenerFactory.CreateServiceListener();
 			_listener.OnShutdown += () => exit.TrySetResult();
-			_listener.Start();
 			logicFactory.StartClient();
+			_listener.Start();
 			await exit.Task;
 			Log.Info("Stopping.");
 		}
@@ -228,22 +229,40 @@ namespace Shared.Client.Logic.Factory
 	}
 
 	/// <summary>
-	/// Reads the controller URL, the user and the driver link at start; makes no sign-in.
+	/// Reads the controller URL, the user, the authentication certificates and the driver link at
+	/// start; makes no sign-in.
 	/// </summary>
 	internal class SdpClient(AppConfiguration configuration, ITextCommunicationFactory vpnFactory, ClientType clientType) : IStatusProvider
 	{
 		private string _controller;
 		private string _user;
+		private string _certificates;
 		private ITextMessageCommunication _driver;
 
 		public void Start()
 		{
 			Log.Info($"Starting client of type {clientType}.");
 			_controller = configuration.SettingsManager.ControllerUrl?.ToString();
-			var credentials = configuration.SettingsManager is IConfiguratorManager configurator
-				? configurator.GetCredentials()
-				: configuration.SecureStorage.FetchCredentials();
-			_user = credentials?.Username;
+			var configurator = configuration.SettingsManager as IConfiguratorManager;
+			try
+			{
+				_user = (configurator != null ? configurator.GetCredentials() : configuration.SecureStorage.FetchCredentials())?.Username;
+			}
+			catch (Exception e)
+			{
+				Log.Error($"Could not read the credentials: {e.Message}");
+			}
+			try
+			{
+				var certificates = configurator != null
+					? new List<SecureCertificate> { configurator.GetAuthenticationCert() }.FindAll(certificate => certificate != null)
+					: configuration.SecureStorage.FetchAuthenticationCertificates();
+				_certificates = string.Join(",", certificates.ConvertAll(certificate => certificate.Name));
+			}
+			catch (Exception e)
+			{
+				Log.Error($"Could not read the authentication certificates: {e.Message}");
+			}
 			try
 			{
 				_driver = vpnFactory.Create();
@@ -255,7 +274,7 @@ namespace Shared.Client.Logic.Factory
 			}
 		}
 
-		public string Status => $"Disconnected controller={_controller} user={_user} driver={(_driver != null ? "connected" : "disconnected")}";
+		public string Status => $"Disconnected controller={_controller} user={_user} certificate={_certificates} driver={(_driver != null ? "connected" : "disconnected")}";
 	}
 }
 
@@ -295,9 +314,9 @@ namespace Shared.Client.Service
 			using var signals = App.ExitSignals.Register(exit);
 			Directory.CreateDirectory(workingDirectory);
 			var liveApps = new EmpowerLiveAppFactory(statusProvider);
+			clientFactory.StartClient();
 			_server = communicationFactory.Create(workingDirectory, start);
 			_server.OnConnectionOpen += communication => liveApps.Create(new TextLineStreamToMessageCommunication(communication)).Start();
-			clientFactory.StartClient();
 			await exit.Task;
 			Log.Info("Service stopping.");
 		}

@@ -1,6 +1,7 @@
 // Stand-in for the SDP client core's settings, credentials and message types (Shared.Client.*).
 // The real core signs in to a controller; this one carries only the members the Linux client calls.
 using System;
+using System.Collections.Generic;
 using Shared.Client.Tokens;
 
 namespace Shared.Client
@@ -51,11 +52,13 @@ namespace Shared.Client.App.Interfaces
 	public interface IConfiguratorManager
 	{
 		Credentials GetCredentials();
+		SecureCertificate GetAuthenticationCert();
 	}
 
 	public interface ISecureStorage
 	{
 		Credentials FetchCredentials();
+		List<SecureCertificate> FetchAuthenticationCertificates();
 	}
 }
 

@@ -73,7 +73,7 @@ public class LogsAndSocketsTests
         TestHost.WaitFor(() => File.Exists("/var/run/evsatix/evsatix.sock"));
         using (var ui = TestHost.Connect("/var/run/evsatix/evsatix.sock"))
         {
-            Assert.Equal("Disconnected controller=https://c.example/ user=bob driver=disconnected", TestHost.Ask(ui, "status"));
+            Assert.Equal("Disconnected controller=https://c.example/ user=bob certificate= driver=disconnected", TestHost.Ask(ui, "status"));
         }
         Syscall.kill(process.Id, Signum.SIGINT);
         var output = TestHost.Finish(process);

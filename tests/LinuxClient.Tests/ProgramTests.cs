@@ -1,3 +1,4 @@
+using System.Security.Cryptography.X509Certificates;
 using Cyverix.LinuxClient.CredentialStorage;
 using Mono.Unix.Native;
 using Xunit;
@@ -35,7 +36,7 @@ public class ProgramTests
 
         using (var ui = TestHost.Connect(DesktopSocket))
         {
-            Assert.Equal("Disconnected controller= user= driver=disconnected", TestHost.Ask(ui, "status"));
+            Assert.Equal("Disconnected controller= user= certificate= driver=disconnected", TestHost.Ask(ui, "status"));
             using var second = TestHost.Connect(DesktopSocket);
             Assert.Null(TestHost.Ask(second, "status"));
             Assert.NotNull(TestHost.Ask(ui, "status"));
@@ -49,7 +50,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void DesktopModeFetchesTheUserFromGnomeKeyring()
+    public void DesktopModeFetchesTheUserFromGnomeKeyringAndTheCertificateFromTheCard()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(DesktopSocket));
         var home = TestHost.TempDir();
@@ -62,14 +63,27 @@ public class ProgramTests
         _ = SessionBus.Shared;
         Assert.True(LibSecretKeyring.TryOpen("EvsaTix", out var keyring));
         keyring.StorePassword("alice", "secret");
+        _ = SmartCardTests.TokenCertificate.Value;
 
-        var process = TestHost.Start("-t /nonexistent/driver.sock", home, ("DBUS_SESSION_BUS_ADDRESS", SessionBus.Shared.Address));
+        var process = TestHost.Start("-t /nonexistent/driver.sock", home, ("DBUS_SESSION_BUS_ADDRESS", SessionBus.Shared.Address),
+            ("PKCS_LIB", SmartCardTests.Module));
         TestHost.WaitFor(() => File.Exists(DesktopSocket));
         using (var ui = TestHost.Connect(DesktopSocket))
         {
-            Assert.Equal("Disconnected controller= user=alice driver=disconnected", TestHost.Ask(ui, "status"));
+            Assert.Equal("Disconnected controller= user=alice certificate=token-user driver=disconnected", TestHost.Ask(ui, "status"));
         }
         Assert.Contains("Using gnome-keyring", TestHost.Finish(process));
+    }
+
+    [Fact]
+    public void DesktopModeFallsBackToTheDefaultGnomeCollection()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(DesktopSocket));
+        var process = TestHost.Start("-t /nonexistent/driver.sock", TestHost.TempDir(),
+            ("DBUS_SESSION_BUS_ADDRESS", SessionBus.WithDefaultCollectionOnly().Address));
+        TestHost.WaitFor(() => File.Exists(DesktopSocket));
+        Syscall.kill(process.Id, Signum.SIGTERM);
+        Assert.Contains("Using gnome-keyring.", TestHost.Finish(process));
     }
 
     [Fact]
@@ -90,7 +104,10 @@ public class ProgramTests
     {
         var dir = TestHost.TempDir();
         var config = Path.Combine(dir, "evsatix.conf");
-        File.WriteAllText(config, "[Settings]\nLogLevel = Info\n[Credentials]\nControllerUrl = https://c.example\nUsername = alice\nPassword = secret\n");
+        using var certificate = ServiceSettingsTests.SelfSigned("headless-user");
+        File.WriteAllBytes(Path.Combine(dir, "cert.p12"), certificate.Export(X509ContentType.Pkcs12, "pw"));
+        File.WriteAllText(config, "[Settings]\nLogLevel = Info\n[Credentials]\nControllerUrl = https://c.example\nUsername = alice\nPassword = secret\n" +
+            $"AuthenticationCertificatePath = {dir}/cert.p12\nAuthenticationCertificatePassword = pw\n");
         var driverPath = Path.Combine(dir, "driver.sock");
         using var driver = TestHost.Listen(driverPath);
         var process = TestHost.Start($"-s -f {config} -t {driverPath}", dir);
@@ -99,7 +116,7 @@ public class ProgramTests
 
         using (var ui = TestHost.Connect("/var/run/evsatix/evsatix.sock"))
         {
-            Assert.Equal("Disconnected controller=https://c.example/ user=alice driver=connected", TestHost.Ask(ui, "status"));
+            Assert.Equal("Disconnected controller=https://c.example/ user=alice certificate=headless-user driver=connected", TestHost.Ask(ui, "status"));
         }
 
         File.WriteAllText(config, File.ReadAllText(config).Replace("LogLevel = Info", "LogLevel = Error"));
@@ -114,6 +131,28 @@ public class ProgramTests
         Assert.DoesNotContain("Service stopping", output);
         Assert.False(File.Exists("/var/run/evsatix/evsatix.sock"));
         Assert.False(File.Exists("/var/run/evsatix/evsatix.lock"));
+    }
+
+    [Fact]
+    public void HeadlessModeKeepsRunningWhenItsCredentialsCannotBeRead()
+    {
+        var dir = TestHost.TempDir();
+        var config = Path.Combine(dir, "evsatix.conf");
+        using var certificate = ServiceSettingsTests.SelfSigned("headless-user");
+        File.WriteAllBytes(Path.Combine(dir, "cert.p12"), certificate.Export(X509ContentType.Pkcs12, "pw"));
+        File.WriteAllText(Path.Combine(dir, "password.sh"), "#!/bin/sh\necho secret\n");
+        File.WriteAllText(config, $"[Credentials]\nUsername = alice\nPasswordScriptPath = {dir}/password.sh\n" +
+            $"AuthenticationCertificatePath = {dir}/cert.p12\nAuthenticationCertificatePassword = wrong\n");
+        var process = TestHost.Start($"-s -f {config} -t {dir}/driver.sock", dir);
+        TestHost.WaitFor(() => File.Exists("/var/run/evsatix/evsatix.sock"));
+        using (var ui = TestHost.Connect("/var/run/evsatix/evsatix.sock"))
+        {
+            Assert.EndsWith(" user= certificate= driver=disconnected", TestHost.Ask(ui, "status"));
+        }
+        Syscall.kill(process.Id, Signum.SIGTERM);
+        var output = TestHost.Finish(process);
+        Assert.Contains("Could not read the credentials", output);
+        Assert.Contains("Could not read certificate", output);
     }
 
     [Fact]

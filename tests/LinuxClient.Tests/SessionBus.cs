@@ -17,6 +17,7 @@ internal sealed class SessionBus
         keyring.StandardInput.Write("test-password");
         keyring.StandardInput.Close();
         keyring.WaitForExit();
+        bus.WaitForSecrets();
         var wallet = bus.Run("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "kwalletd-stand-in.dll")}\"");
         wallet.StandardOutput.ReadLine();
         bus._children.Add(wallet);
@@ -30,6 +31,21 @@ internal sealed class SessionBus
 
     public static SessionBus Shared => WithKeyrings.Value;
 
+    /// <summary>
+    /// A bus whose gnome-keyring has one unencrypted collection, aliased "default", and no "login".
+    /// </summary>
+    public static SessionBus WithDefaultCollectionOnly()
+    {
+        var bus = new SessionBus();
+        Directory.CreateDirectory(Path.Combine(bus._home, "keyrings"));
+        File.WriteAllText(Path.Combine(bus._home, "keyrings", "default"), "Default_keyring");
+        File.WriteAllText(Path.Combine(bus._home, "keyrings", "Default_keyring.keyring"),
+            "[keyring]\ndisplay-name=Default keyring\nctime=0\nmtime=0\nlock-on-idle=false\nlock-after=false\n");
+        bus.Run("gnome-keyring-daemon", "--start --components=secrets").WaitForExit();
+        bus.WaitForSecrets();
+        return bus;
+    }
+
     public SessionBus()
     {
         var config = Path.Combine(_home, "bus.conf");
@@ -39,6 +55,16 @@ internal sealed class SessionBus
         _children.Add(daemon);
         Address = daemon.StandardOutput.ReadLine();
         AppDomain.CurrentDomain.ProcessExit += (_, _) => _children.ForEach(child => child.Kill(true));
+    }
+
+    /// <summary>
+    /// gnome-keyring takes its name on the bus a moment after it is started.
+    /// </summary>
+    private void WaitForSecrets()
+    {
+        using var connection = new Tmds.DBus.Connection(Address);
+        connection.ConnectAsync().Wait();
+        TestHost.WaitFor(() => connection.IsServiceActiveAsync("org.freedesktop.secrets").Result);
     }
 
     private Process Run(string file, string arguments)

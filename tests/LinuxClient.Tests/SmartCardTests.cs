@@ -14,8 +14,8 @@ namespace LinuxClient.Tests;
 /// </summary>
 public class SmartCardTests
 {
-    private const string Module = "/usr/lib/softhsm/libsofthsm2.so";
-    private static readonly Lazy<X509Certificate2> TokenCertificate = new(MakeToken);
+    internal const string Module = "/usr/lib/softhsm/libsofthsm2.so";
+    internal static readonly Lazy<X509Certificate2> TokenCertificate = new(MakeToken);
 
     [DllImport("libc", SetLastError = true)]
     private static extern int setenv(string name, string value, int overwrite);

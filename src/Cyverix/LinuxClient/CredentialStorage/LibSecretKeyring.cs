@@ -298,17 +298,17 @@ namespace Cyverix.LinuxClient.CredentialStorage
             {
                 return await GetKeyringAsync("login");
             }
-            catch (AggregateException exception)
+            catch (DBusException exception)
             {
-                Log.Debug($"Failed to open keyring 'login'. {exception.InnerException?.Message}");
+                Log.Debug($"Failed to open keyring 'login'. {exception.Message}");
                 try
                 {
                     Log.Debug("Trying 'default' instead.");
                     return await GetKeyringAsync("default");
                 }
-                catch (AggregateException exception2)
+                catch (DBusException exception2)
                 {
-                    Log.Debug($"'default' also failed. {exception2.InnerException?.Message}");
+                    Log.Debug($"'default' also failed. {exception2.Message}");
 
                     var properties = new Dictionary<string, object>
                     {

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Tokens;
 using Cyverix.LinuxClient.Config;
@@ -12,11 +15,13 @@ public class SecureStorage : ISecureStorage
 {
     private readonly SettingsManager _settings;
     private readonly ILinuxKeyring _keyring;
+    private readonly PkcsManager _pkcs;
 
-    private SecureStorage(SettingsManager settings, ILinuxKeyring keyring)
+    private SecureStorage(SettingsManager settings, ILinuxKeyring keyring, PkcsManager pkcs)
     {
         _settings = settings;
         _keyring = keyring;
+        _pkcs = pkcs;
     }
 
     /// <summary>
@@ -40,12 +45,24 @@ public class SecureStorage : ISecureStorage
             global::Shared.Debug.Log.Warn($"No keyring ({selected}) could be opened; secrets are kept in memory only.");
             keyring = new MemoryKeyring();
         }
-        return new SecureStorage(settings, keyring);
+        return new SecureStorage(settings, keyring, pkcs);
     }
 
     public Credentials FetchCredentials()
     {
         var username = _settings.Username;
         return new Credentials(username, string.IsNullOrEmpty(username) ? null : _keyring.LoadPassword(username));
+    }
+
+    /// <summary>
+    /// The smart cards' certificates; the Id is the thumbprint that PkcsManager.SignData takes.
+    /// </summary>
+    public List<SecureCertificate> FetchAuthenticationCertificates()
+    {
+        return _pkcs.FindAuthenticationCertificates().Select(wrapper => new SecureCertificate
+        {
+            Name = wrapper.Certificate.GetNameInfo(X509NameType.SimpleName, false),
+            Id = wrapper.Certificate.Thumbprint
+        }).ToList();
     }
 }

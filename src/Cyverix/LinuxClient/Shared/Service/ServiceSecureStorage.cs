@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Tokens;
 using Cyverix.LinuxClient.Config;
@@ -21,6 +22,14 @@ namespace Cyverix.LinuxClient.Shared.Service
             return new Credentials(
                 _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier, FileConfigurator.UsernameIdentifier),
                 _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier, FileConfigurator.PasswordIdentifier));
+        }
+
+        /// <summary>
+        /// In service mode the certificate is the configurator's, so the storage has none.
+        /// </summary>
+        public List<SecureCertificate> FetchAuthenticationCertificates()
+        {
+            return new List<SecureCertificate>();
         }
     }
 }
