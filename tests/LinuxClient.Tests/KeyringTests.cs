@@ -1,9 +1,26 @@
 using Cyverix.LinuxClient.Config;
 using Cyverix.LinuxClient.CredentialStorage;
 using Cyverix.LinuxClient.Shared;
+using Tmds.DBus;
 using Xunit;
 
 namespace LinuxClient.Tests;
+
+[DBusInterface("org.freedesktop.Secret.Service")]
+public interface ILockingSecretService : IDBusObject
+{
+    Task<(object, ObjectPath)> OpenSessionAsync(string algorithm, object input);
+    Task<(ObjectPath[], ObjectPath)> LockAsync(ObjectPath[] objects);
+}
+
+/// <summary>
+/// gnome-keyring's own call for a collection with a password, made without a prompt.
+/// </summary>
+[DBusInterface("org.gnome.keyring.InternalUnsupportedGuiltRiddenInterface")]
+public interface IGnomeKeyringInternal : IDBusObject
+{
+    Task<ObjectPath> CreateWithMasterPasswordAsync(IDictionary<string, object> properties, (ObjectPath, byte[], byte[], string) master);
+}
 
 public class KeyringTests
 {
@@ -65,6 +82,32 @@ public class KeyringTests
 
     [Fact]
     public void MemoryKeyringKeepsSecrets() => KeepsSecrets(new MemoryKeyring());
+
+    /// <summary>
+    /// The bus has no prompter, so gnome-keyring dismisses every unlock prompt.
+    /// </summary>
+    [Fact]
+    public void GnomeKeyringReadsNothingFromItemsLeftLockedByADismissedPrompt()
+    {
+        var keyring = Gnome();
+        var service = Connection.Session.CreateProxy<ILockingSecretService>("org.freedesktop.secrets", "/org/freedesktop/secrets");
+        var (_, session) = service.OpenSessionAsync("plain", "").Result;
+        var path = Connection.Session.CreateProxy<IGnomeKeyringInternal>("org.freedesktop.secrets", "/org/freedesktop/secrets")
+            .CreateWithMasterPasswordAsync(new Dictionary<string, object> { { "org.freedesktop.Secret.Collection.Label", "locked" } },
+                (session, [], "pw"u8.ToArray(), "text/plain")).Result;
+        var collection = Connection.Session.CreateProxy<secrets.DBus.ICollection>("org.freedesktop.secrets", path);
+        var id = Guid.NewGuid().ToString("N");
+        foreach (var (schema, type) in new[] { ("password", "Password"), ("profile.configurations", "ProfileConfiguration") })
+        {
+            var attributes = new Dictionary<string, string> { { "xdg:schema", $"org.torlavio.evsatixxdp.{schema}.schema" }, { "id", id }, { "type", type } };
+            collection.CreateItemAsync(new Dictionary<string, object> { { "org.freedesktop.Secret.Item.Label", type }, { "org.freedesktop.Secret.Item.Attributes", attributes } },
+                (session, [], "hidden"u8.ToArray(), "text/plain"), true).Wait();
+        }
+        service.LockAsync([path]).Wait();
+
+        Assert.Null(keyring.LoadPassword(id));
+        Assert.DoesNotContain(keyring.GetAndDeleteProfileConfigurations().ToList(), c => c.configuringCollectiveIdentifier == id);
+    }
 
     [Fact]
     public void SecureStorageUsesTheSelectedKeyring()

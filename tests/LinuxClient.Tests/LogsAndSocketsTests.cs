@@ -145,8 +145,18 @@ public class LogsAndSocketsTests
         var dir = TestHost.TempDir();
         var server = new global::Shared.Unix.Headless.ServerSocketCommunicationFactory().Create(dir);
         Assert.True(File.Exists(Path.Combine(dir, "evsatix.lock")));
-        using (var client = TestHost.Connect(Path.Combine(dir, "evsatix.sock")))
+        var opened = 0;
+        server.OnConnectionOpen += communication =>
         {
+            if (Interlocked.Increment(ref opened) == 1)
+            {
+                throw new IOException("handler failed");
+            }
+        };
+        using (var client = TestHost.Connect(Path.Combine(dir, "evsatix.sock")))
+        using (var next = TestHost.Connect(Path.Combine(dir, "evsatix.sock")))
+        {
+            TestHost.WaitFor(() => opened == 2);
         }
         server.Dispose();
         Assert.Empty(Directory.GetFiles(dir));

@@ -87,6 +87,17 @@ public class ProgramTests
     }
 
     [Fact]
+    public void DesktopModeUsesTheGnomeCollectionItsPromptCreated()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(DesktopSocket));
+        var process = TestHost.Start("-t /nonexistent/driver.sock", TestHost.TempDir(),
+            ("DBUS_SESSION_BUS_ADDRESS", SessionBus.WithSecretServiceThatCreatesACollection().Address));
+        TestHost.WaitFor(() => File.Exists(DesktopSocket));
+        Syscall.kill(process.Id, Signum.SIGTERM);
+        Assert.Contains("Using gnome-keyring.", TestHost.Finish(process));
+    }
+
+    [Fact]
     public void LogLevelOptionOverridesTheStoredLevel()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(DesktopSocket));
@@ -133,6 +144,9 @@ public class ProgramTests
         Assert.False(File.Exists("/var/run/evsatix/evsatix.lock"));
     }
 
+    /// <summary>
+    /// Started without HOME, as service managers may start it.
+    /// </summary>
     [Fact]
     public void HeadlessModeKeepsRunningWhenItsCredentialsCannotBeRead()
     {
@@ -143,7 +157,7 @@ public class ProgramTests
         File.WriteAllText(Path.Combine(dir, "password.sh"), "#!/bin/sh\necho secret\n");
         File.WriteAllText(config, $"[Credentials]\nUsername = alice\nPasswordScriptPath = {dir}/password.sh\n" +
             $"AuthenticationCertificatePath = {dir}/cert.p12\nAuthenticationCertificatePassword = wrong\n");
-        var process = TestHost.Start($"-s -f {config} -t {dir}/driver.sock", dir);
+        var process = TestHost.Start($"-s -f {config} -t {dir}/driver.sock", null);
         TestHost.WaitFor(() => File.Exists("/var/run/evsatix/evsatix.sock"));
         using (var ui = TestHost.Connect("/var/run/evsatix/evsatix.sock"))
         {

@@ -1,6 +1,22 @@
 using System.Diagnostics;
+using Tmds.DBus;
 
 namespace LinuxClient.Tests;
+
+[DBusInterface("org.freedesktop.Secret.Service")]
+public interface ICreatingSecretService : IDBusObject
+{
+    Task<ObjectPath> ReadAliasAsync(string name);
+    Task<(ObjectPath, ObjectPath)> CreateCollectionAsync(IDictionary<string, object> properties, string alias);
+    Task<(ObjectPath[], ObjectPath[])> SearchItemsAsync(IDictionary<string, string> attributes);
+}
+
+[DBusInterface("org.freedesktop.Secret.Prompt")]
+public interface ICompletingPrompt : IDBusObject
+{
+    Task PromptAsync(string windowId);
+    Task<IDisposable> WatchCompletedAsync(Action<(bool dismissed, object result)> handler, Action<Exception> onError = null);
+}
 
 /// <summary>
 /// A private session bus without service activation, so only the daemons started here answer on
@@ -44,6 +60,52 @@ internal sealed class SessionBus
         bus.Run("gnome-keyring-daemon", "--start --components=secrets").WaitForExit();
         bus.WaitForSecrets();
         return bus;
+    }
+
+    /// <summary>
+    /// A bus whose Secret Service, served from this process, has no collection and creates one
+    /// through a prompt that completes at once.
+    /// </summary>
+    public static SessionBus WithSecretServiceThatCreatesACollection()
+    {
+        var bus = new SessionBus();
+        var connection = new Connection(bus.Address);
+        connection.ConnectAsync().Wait();
+        connection.RegisterObjectAsync(new CreatingSecretService()).Wait();
+        connection.RegisterObjectAsync(new CompletingPrompt()).Wait();
+        connection.RegisterServiceAsync("org.freedesktop.secrets").Wait();
+        return bus;
+    }
+
+    private class CreatingSecretService : ICreatingSecretService
+    {
+        public ObjectPath ObjectPath => "/org/freedesktop/secrets";
+        public Task<ObjectPath> ReadAliasAsync(string name) => Task.FromResult(new ObjectPath("/"));
+        public Task<(ObjectPath, ObjectPath)> CreateCollectionAsync(IDictionary<string, object> properties, string alias) =>
+            Task.FromResult((new ObjectPath("/"), new ObjectPath("/org/freedesktop/secrets/prompt/create")));
+        public Task<(ObjectPath[], ObjectPath[])> SearchItemsAsync(IDictionary<string, string> attributes) =>
+            Task.FromResult((Array.Empty<ObjectPath>(), Array.Empty<ObjectPath>()));
+    }
+
+    private class CompletingPrompt : ICompletingPrompt
+    {
+        private event Action<(bool dismissed, object result)> Completed;
+        public ObjectPath ObjectPath => "/org/freedesktop/secrets/prompt/create";
+        public Task PromptAsync(string windowId)
+        {
+            Completed?.Invoke((false, new ObjectPath("/org/freedesktop/secrets/collection/created")));
+            return Task.CompletedTask;
+        }
+        public Task<IDisposable> WatchCompletedAsync(Action<(bool dismissed, object result)> handler, Action<Exception> onError = null)
+        {
+            Completed += handler;
+            return Task.FromResult<IDisposable>(new Unsubscribe(() => Completed -= handler));
+        }
+    }
+
+    private sealed class Unsubscribe(Action action) : IDisposable
+    {
+        public void Dispose() => action();
     }
 
     public SessionBus()

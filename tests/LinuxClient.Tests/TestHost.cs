@@ -42,6 +42,10 @@ internal static class TestHost
             UseShellExecute = false
         };
         startInfo.Environment["HOME"] = home;
+        if (home == null)
+        {
+            startInfo.Environment.Remove("HOME");
+        }
         startInfo.Environment.Remove("XDG_CONFIG_HOME");
         startInfo.Environment.Remove("XDG_DATA_HOME");
         startInfo.Environment.Remove("DBUS_SESSION_BUS_ADDRESS");

@@ -107,13 +107,14 @@ namespace Cyverix.LinuxClient.CredentialStorage
                 var prompt = Connection.Session.CreateProxy<ISecretPrompt>(ServiceName, promptPath);
 
                 var source = new System.Threading.CancellationTokenSource();
+                var dismissed = false;
                 try
                 {
                     // The watch is registered before PromptAsync is called, so a prompt that
                     // completes immediately still cancels the token.
                     await prompt.WatchCompletedAsync(output =>
                     {
-                        var (dismissed, result) = output;
+                        dismissed = output.dismissed;
                         source.Cancel();
                     }, error => Log.Error($"Keyring prompt threw error {error}"));
                     prompt.PromptAsync("");
@@ -127,9 +128,9 @@ namespace Cyverix.LinuxClient.CredentialStorage
                 {
                     Log.Debug("Prompt wait task cancelled");
                 }
-                // Returns the first locked path whether the prompt was confirmed or dismissed. A
-                // later secret read can therefore still meet a locked item.
-                return Connection.Session.CreateProxy<IItem>(ServiceName, locked.First());
+                // Returns the first locked path once the prompt was confirmed; a dismissed prompt
+                // leaves it locked, so there is nothing to read.
+                return dismissed ? null : Connection.Session.CreateProxy<IItem>(ServiceName, locked.First());
             }
             else
             {
@@ -298,6 +299,8 @@ namespace Cyverix.LinuxClient.CredentialStorage
                         // Start the prompt process, no point in continuing until it is complete.
                         await prompt.WatchCompletedAsync(output =>
                         {
+                            // A completed prompt's result is the new collection's path.
+                            collectionPath = output.dismissed ? "/" : (ObjectPath)output.result;
                             cancelToken.Cancel();
                         }, error =>  Log.Error($"Keyring prompt threw error {error}"));
                         prompt.PromptAsync("");
@@ -311,9 +314,9 @@ namespace Cyverix.LinuxClient.CredentialStorage
                     catch (TaskCanceledException)
                     {
                         Log.Debug("Prompt wait task was cancelled");
-                        // Reached whenever the create prompt completes, so TryOpen reports that no
-                        // keyring is available even if the user created one.
-                        return null;
+                        // Reached whenever the create prompt completes; a dismissed one created
+                        // no keyring, so TryOpen reports that none is available.
+                        return collectionPath == "/" ? null : Connection.Session.CreateProxy<ICollection>(ServiceName, collectionPath);
                     }
                 }
             }
@@ -337,12 +340,14 @@ namespace Cyverix.LinuxClient.CredentialStorage
                     Log.Debug("Keychain: try show unlock prompt");
                     var prompt = Connection.Session.CreateProxy<ISecretPrompt>(ServiceName, promptPath);
                     var cancelToken = new System.Threading.CancellationTokenSource();
+                    var dismissed = false;
 
                     // Start the prompt process, no point in continuing until it is complete.
                     try
                     {
                         await prompt.WatchCompletedAsync(output =>
                         {
+                            dismissed = output.dismissed;
                             cancelToken.Cancel();
                         }, error => Log.Error($"Keyring prompt threw error {error}"));
                         prompt.PromptAsync("");
@@ -430,12 +435,14 @@ namespace Cyverix.LinuxClient.CredentialStorage
                     Log.Debug("Keychain: try show unlock prompt");
                     var prompt = Connection.Session.CreateProxy<ISecretPrompt>(ServiceName, promptPath);
                     var cancelToken = new System.Threading.CancellationTokenSource();
+                    var dismissed = false;
 
                     // Start the prompt process, no point in continuing until it is complete.
                     try
                     {
                         await prompt.WatchCompletedAsync(output =>
                         {
+                            dismissed = output.dismissed;
                             cancelToken.Cancel();
                         }, error =>  Log.Error($"Keyring prompt threw error {error}"));
 
@@ -447,8 +454,8 @@ namespace Cyverix.LinuxClient.CredentialStorage
                         Log.Debug("Prompt wait task was cancelled");
                     }
 
-                    // Retry locked items, with unlock prompt completed.
-                    foreach (var path in locked)
+                    // Retry locked items, with unlock prompt completed and not dismissed.
+                    foreach (var path in dismissed ? [] : locked)
                     {
                         var item = Connection.Session.CreateProxy<IItem>(ServiceName, path);
                         items.Add(item);

@@ -79,7 +79,7 @@ namespace Cyverix.LinuxClient.CredentialStorage
 
         /// <summary>
         /// Returns the first item matching schema, id and type, or null when none match. Locked
-        /// matches are unlocked first, which may show a prompt.
+        /// matches are unlocked first, which may show a prompt; a dismissed prompt gives null.
         /// </summary>
         private static async Task<secrets.DBus.IItem?> GetItemAsync(secrets.DBus.IService secrets, string id, string schema, string type)
         {
@@ -104,12 +104,13 @@ namespace Cyverix.LinuxClient.CredentialStorage
 
                 var prompt = Connection.Session.CreateProxy<ISecretPrompt>(ServiceName, promptPath);
                 var cancelToken = new CancellationTokenSource();
+                var dismissed = false;
 
                 try
                 {
                     // The Completed handler is registered before PromptAsync so the signal cannot
                     // arrive unobserved. It cancels the token, which ends the delay below.
-                    await prompt.WatchCompletedAsync(output => { cancelToken.Cancel(); }, error => Log.Error($"Keyring prompt threw error {error}")); 
+                    await prompt.WatchCompletedAsync(output => { dismissed = output.dismissed; cancelToken.Cancel(); }, error => Log.Error($"Keyring prompt threw error {error}")); 
                     _ = prompt.PromptAsync("");
                     // Waits until the prompt completes. Cancellation is the normal way out, and
                     // int.MaxValue milliseconds caps the wait at about 24.8 days.
@@ -119,7 +120,8 @@ namespace Cyverix.LinuxClient.CredentialStorage
                 {
                     Log.Debug("Prompt wait task cancelled");
                 }
-                return Connection.Session.CreateProxy<secrets.DBus.IItem>(ServiceName, locked.First());
+                // A dismissed prompt leaves the item locked, so there is nothing to read.
+                return dismissed ? null : Connection.Session.CreateProxy<secrets.DBus.IItem>(ServiceName, locked.First());
             }
             else
             {
@@ -324,7 +326,8 @@ namespace Cyverix.LinuxClient.CredentialStorage
 
                     try
                     {
-                        await prompt.WatchCompletedAsync(output => { cancelToken.Cancel(); }, error => Log.Error($"Keyring prompt threw error {error}"));
+                        // A completed prompt's result is the new collection's path.
+                        await prompt.WatchCompletedAsync(output => { collectionPath = output.dismissed ? "/" : (ObjectPath)output.result; cancelToken.Cancel(); }, error => Log.Error($"Keyring prompt threw error {error}"));
                         _ = prompt.PromptAsync("");
                         await Task.Delay(int.MaxValue, cancelToken.Token);
 
@@ -333,7 +336,7 @@ namespace Cyverix.LinuxClient.CredentialStorage
                     catch (TaskCanceledException)
                     {
                         Log.Debug("Prompt wait task was cancelled");
-                        return null;
+                        return collectionPath == "/" ? null : Connection.Session.CreateProxy<secrets.DBus.ICollection>(ServiceName, collectionPath);
                     }
                 }
             }
@@ -421,7 +424,7 @@ namespace Cyverix.LinuxClient.CredentialStorage
         /// <summary>
         /// Collects all items of one schema regardless of id or type. It includes unlocked matches
         /// plus locked ones, which are either unlocked directly or, if none were, added after a
-        /// prompt.
+        /// prompt that was not dismissed.
         /// </summary>
         private async Task<List<secrets.DBus.IItem>> GetItemsOfSchemaAsync(secrets.DBus.IService secrets, string schema)
         {
@@ -451,10 +454,11 @@ namespace Cyverix.LinuxClient.CredentialStorage
                     var prompt = Connection.Session.CreateProxy<ISecretPrompt>(ServiceName, promptPath);
 
                     var cancelToken = new CancellationTokenSource();
+                    var dismissed = false;
 
                     try
                     {
-                        await prompt.WatchCompletedAsync(output => { cancelToken.Cancel(); }, error => Log.Error($"Keyring prompt threw error {error}"));
+                        await prompt.WatchCompletedAsync(output => { dismissed = output.dismissed; cancelToken.Cancel(); }, error => Log.Error($"Keyring prompt threw error {error}"));
                         _ = prompt.PromptAsync("");
                         await Task.Delay(int.MaxValue, cancelToken.Token);
                     }
@@ -464,7 +468,7 @@ namespace Cyverix.LinuxClient.CredentialStorage
                     }
 
 
-                    foreach (var path in locked)
+                    foreach (var path in dismissed ? [] : locked)
                     {
                         var item = Connection.Session.CreateProxy<secrets.DBus.IItem>(ServiceName, path);
                         items.Add(item);

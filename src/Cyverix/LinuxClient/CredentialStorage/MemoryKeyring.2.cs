@@ -35,7 +35,7 @@ public class MemoryKeyring : ILinuxKeyring
 
     public List<string> FindProfiles()
     {
-        return _profiles.Values.ToList();
+        return _profiles.Keys.ToList();
     }
 
     public string LoadPassword(string id)
@@ -58,7 +58,10 @@ public class MemoryKeyring : ILinuxKeyring
     /// </summary>
     public IEnumerable<(string key, string data)> GetAndDeleteProfileConfigurations()
     {
-        return _profileConfigurations.Take(_profileConfigurations.Count).Select(x => (x.Key, x.Value));
+        // Copied before clearing, so each configuration is returned only once.
+        var configurations = _profileConfigurations.Select(x => (x.Key, x.Value)).ToList();
+        _profileConfigurations.Clear();
+        return configurations;
     }
 
     public void RemoveCertificate(string id, string type)

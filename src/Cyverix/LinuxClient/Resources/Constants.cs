@@ -7,10 +7,10 @@ namespace Cyverix.LinuxClient.Resources
     {
         public const int UiPort = 29000;
         /// <summary>
-        /// HOME may be unset, in which case the Path.Combine fallbacks below throw during type
-        /// initialisation.
+        /// HOME may be unset, as under some service managers; the user's home from the password
+        /// database stands in then, so the Path.Combine fallbacks below have a folder.
         /// </summary>
-        public static string HomeDir = Environment.GetEnvironmentVariable("HOME");
+        public static string HomeDir = Environment.GetEnvironmentVariable("HOME") ?? Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         /// <summary>
         /// Standard XDG variable for our configuration files (i.e. /home/grandma/.config)
         /// </summary>

@@ -169,9 +169,8 @@ public class SettingsManager : ISettingsManager
                 return null;
             }
 
-            // Relative strings pass this check too, but new Uri with a relative string throws, so
-            // a stored relative value is not caught by this branch.
-            if (Uri.IsWellFormedUriString(controllerUrl, UriKind.RelativeOrAbsolute))
+            // Only absolute strings pass, since new Uri with a relative string throws.
+            if (Uri.IsWellFormedUriString(controllerUrl, UriKind.Absolute))
             {
                 return new Uri(controllerUrl);
             }

@@ -8,10 +8,21 @@ public class ServerSocketCommunicationFactory : IServiceServerCommunicationFacto
 {
 	public ICommunicationServer Create(string workingDirectory = null, bool start = true)
 	{
-		// Start is called here before returning, so callers always receive a server that is
-		// already listening.
+		// With start set, Start is called here before returning, so callers receive a server
+		// that is already listening; one that fails to start releases its lock file.
 		ServerSocket serverSocket = new ServerSocket(workingDirectory);
-		serverSocket.Start();
+		try
+		{
+			if (start)
+			{
+				serverSocket.Start();
+			}
+		}
+		catch
+		{
+			serverSocket.Dispose();
+			throw;
+		}
 		return serverSocket;
 	}
 }

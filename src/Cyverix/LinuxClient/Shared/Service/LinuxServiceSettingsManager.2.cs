@@ -38,9 +38,9 @@ internal class LinuxServiceSettingsManager : ServiceSettingsManager, ISettingsMa
         if (!string.IsNullOrWhiteSpace(certificateSubjectName))
         {
             // Check to see if the cert is stored in the OS cert store using SubjectName; on Linux the
-            // writable My store is the service user's, LocalMachine holds only Root and CA
+            // My store is the service user's, LocalMachine holds only Root and CA
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadWrite);
+            store.Open(OpenFlags.ReadOnly);
             X509Certificate2Collection matchingCertificates =
                 store.Certificates.Find(X509FindType.FindBySubjectName, certificateSubjectName, false);
             // Find may match several certificates, since FindBySubjectName matches a substring;

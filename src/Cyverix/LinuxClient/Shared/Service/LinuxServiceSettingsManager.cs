@@ -32,7 +32,7 @@ namespace Cyverix.LinuxClient.Shared.Service
         }
 
         /// <summary>
-        /// The machine store is tried first. A blank or unmatched subject falls back to the file,
+        /// The certificate store is tried first. A blank or unmatched subject falls back to the file,
         /// and null means neither source gave a certificate.
         /// </summary>
         private SecureCertificate? GetAuthenticationCertCore()
@@ -40,8 +40,9 @@ namespace Cyverix.LinuxClient.Shared.Service
             var subject = _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier, "AuthenticationCertificateSubjectName");
             if (!string.IsNullOrWhiteSpace(subject))
             {
-                var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-                store.Open(OpenFlags.ReadWrite);
+                // On Linux the machine store holds only Root and CA, so My is the service user's.
+                var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+                store.Open(OpenFlags.ReadOnly);
                 // validOnly is false, so expired or untrusted certificates match too. The subject
                 // text can match part of a name, and the first match wins.
                 var certs = store.Certificates.Find(X509FindType.FindBySubjectName, subject, false);

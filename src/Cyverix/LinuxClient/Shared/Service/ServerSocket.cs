@@ -66,7 +66,16 @@ namespace Cyverix.LinuxClient.Shared.Service
             {
                 Socket socket2 = socket.EndAccept(ar);
                 SocketCommunication socketCommunication = new SocketCommunication(socket2, "Server connection");
-                this.OnConnectionOpen?.Invoke(socketCommunication);
+                try
+                {
+                    this.OnConnectionOpen?.Invoke(socketCommunication);
+                }
+                catch (Exception e)
+                {
+                    // A failing handler loses only its own connection; accepting goes on.
+                    Log.Error("Could not open the server connection: " + e.Message);
+                    socketCommunication.Dispose();
+                }
                 // Re-arms the accept only after the event handler returns, so a slow handler delays
                 // the next accept.
                 _listenSocket.BeginAccept(OnNewConnection, _listenSocket);

@@ -4,14 +4,25 @@ using Shared.Service.Interfaces;
 namespace Cyverix.LinuxClient.Shared.Service
 {
     /// <summary>
-    /// Always starts the server; the start argument is ignored.
+    /// Starts the server when start is set; one that fails to start releases its lock file.
     /// </summary>
     public class ServerSocketCommunicationFactory : IServiceServerCommunicationFactory
     {
         public ICommunicationServer Create(bool start = true)
         {
             ServerSocket serverSocket = new ServerSocket();
-            serverSocket.Start();
+            try
+            {
+                if (start)
+                {
+                    serverSocket.Start();
+                }
+            }
+            catch
+            {
+                serverSocket.Dispose();
+                throw;
+            }
             return serverSocket;
         }
     }
