@@ -123,7 +123,7 @@ namespace Cyverix.OsxClient.Proxy
 
             try
             {
-                Process networkServicesProc = new Process()
+                using Process networkServicesProc = new Process()
                 {
                     StartInfo = new ProcessStartInfo("/bin/bash")
                     {
@@ -194,7 +194,7 @@ namespace Cyverix.OsxClient.Proxy
                     RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = false 
                 };
 
-                Process NetworkProcess = new Process()
+                using Process NetworkProcess = new Process()
                 {
                     StartInfo = proc_info
                 };
@@ -230,7 +230,8 @@ namespace Cyverix.OsxClient.Proxy
 
                     foreach (string line in NetworkProcess.StandardOutput.ReadToEnd().Split('\n'))
                     {
-                        networkGetResult = line.Split(':');
+                        // Split at the first colon only, so a URL keeps its scheme separator.
+                        networkGetResult = line.Split(':', 2);
                         if (networkGetResult.Length > 1)
                         {
                             if (networkGetResult[0].Trim() == "Enabled")
@@ -320,7 +321,7 @@ namespace Cyverix.OsxClient.Proxy
                     RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = false
                 };
 
-                Process networkProcess = new Process()
+                using Process networkProcess = new Process()
                 {
                     StartInfo = proc_info
                 };
@@ -427,12 +428,12 @@ namespace Cyverix.OsxClient.Proxy
 
             foreach (string line in proxysettings.Split('\n'))
             {
-                string[] parts = line.Split(':');
+                string[] parts = line.Split(':', 2);
                 if (parts.Length > 1)
                 {
                     var key = parts[0].Trim();
-                    // The value is only the second colon field. Enabled counts as on only for an
-                    // exact "Yes".
+                    // The value is all after the first colon, so an IPv6 server stays whole.
+                    // Enabled counts as on only for an exact "Yes".
                     var value = parts[1].Trim();
 
                     switch (key)

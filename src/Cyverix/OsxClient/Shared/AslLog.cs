@@ -11,7 +11,7 @@ namespace Cyverix.OsxClient.Shared
     public class AslLog : ILogTarget
     {
         [DllImport("/usr/lib/system/libsystem_asl.dylib")]
-        private static extern int asl_log (IntPtr handle, IntPtr msgHandle, int level, string format);
+        private static extern int asl_log (IntPtr handle, IntPtr msgHandle, int level, string format, string message);
         [DllImport("/usr/lib/system/libsystem_asl.dylib")]
         private static extern int asl_log_message (int level, string format);
         [DllImport("/usr/lib/system/libsystem_asl.dylib")]
@@ -90,9 +90,9 @@ namespace Cyverix.OsxClient.Shared
             {
                if (!useUniversalLog)
                {
-                 // The message is passed as the format string, so any % in it is read as a format
-                 // directive; every ASL entry is logged at notice level whatever the level given.
-                 asl_log(_handle, _message, (int)Level.ASL_LEVEL_NOTICE, output);
+                 // The message goes in as the argument of a fixed "%s" format, so a % in it is kept
+                 // as text; every ASL entry is logged at notice level whatever the level given.
+                 asl_log(_handle, _message, (int)Level.ASL_LEVEL_NOTICE, "%s", output);
                }
                else 
                {

@@ -72,8 +72,8 @@ namespace Cyverix.OsxClient.Shared
         }
 
         /// <summary>
-        /// If a match already exists, the same record acts as both query and new values. Otherwise
-        /// a new item is added.
+        /// If a match already exists, the record is the query and only its value data is updated.
+        /// Otherwise a new item is added.
         /// </summary>
         private SecStatusCode UpdateOrAddRecord(SecRecord record)
         {
@@ -81,7 +81,7 @@ namespace Cyverix.OsxClient.Shared
             var oldRecord = SecKeyChain.QueryAsRecord(record, out keychainError);
             if (keychainError == SecStatusCode.Success)
             {
-                return SecKeyChain.Update(record, record);
+                return SecKeyChain.Update(record, new SecRecord(SecKind.InternetPassword) { ValueData = record.ValueData });
             }
             else
             {
@@ -128,15 +128,14 @@ namespace Cyverix.OsxClient.Shared
             // removal fails, it stops at once so it cannot loop forever.
             while (true)
             {
-                var lookup = new SecRecord(SecKind.GenericPassword)
+                var lookup = new SecRecord(SecKind.InternetPassword)
                 {
                     Service = serviceName,
                     Label = serviceName,
                     Accessible = SecAccessible.AfterFirstUnlock
                 };
 
-                // This searches GenericPassword items, while the rest of this class stores
-                // InternetPassword items.
+                // This searches InternetPassword items, the kind the rest of this class stores.
                 var result = SecKeyChain.QueryAsRecord(lookup, 100, out var keychainError);
                 if (result == null || result.Length == 0)
                 {
@@ -146,7 +145,7 @@ namespace Cyverix.OsxClient.Shared
                 foreach (var record in result)
                 {
                     // Each removal matches on account and value data only, not on service.
-                    var remove = new SecRecord(SecKind.GenericPassword)
+                    var remove = new SecRecord(SecKind.InternetPassword)
                     {
                         Account = record.Account,
                         ValueData = record.ValueData
@@ -182,7 +181,15 @@ namespace Cyverix.OsxClient.Shared
                 var newKey = record.Account.Replace(oldPrefix, newPrefix);
                 Log.Info("Renaming keychain entry '$" + record.Account + "' to '$" + newKey + "'.");
 
-                // First remove key
+                // First add the new key, so a failed add keeps the old one
+                var newrecord = PasswordRecord(newKey, comment: comment);
+                newrecord.ValueData = record.ValueData;
+                if (SecKeyChain.Add(newrecord) != SecStatusCode.Success)
+                {
+                    Log.Warn("Failed to add key '$" + newKey + "' while renaming.");
+                    continue;
+                }
+
                 if (SecKeyChain.Remove(new SecRecord(SecKind.InternetPassword)
                 {
                     Account = record.Account,
@@ -191,10 +198,6 @@ namespace Cyverix.OsxClient.Shared
                 {
                     Log.Warn("Failed to remove key '$" + record.Account + "' while renaming.");
                 }
-
-                var newrecord = PasswordRecord(newKey, comment: comment);
-                newrecord.ValueData = record.ValueData;
-                SecKeyChain.Add(newrecord);
             }
         }
 

@@ -144,7 +144,11 @@ namespace Cyverix.OsxClient.Shared
         {
             // promote next -> active
             var next = FetchNextCaCertificate(hostname);
-            StoreCaCertificate(hostname, next);
+            // With no next certificate the active one stays, since storing null deletes it.
+            if (next != null)
+            {
+                StoreCaCertificate(hostname, next);
+            }
             StoreNextCaCertificate(hostname, String.Empty);
             _keychain.RenameKeys(previousOnBoardingPrefix, nextOnBoardingPrefix, SDPOnBoardingCookieTag);
         }

@@ -28,6 +28,9 @@ namespace Cyverix.OsxClient.Shared
         [DllImport("/System/Library/Frameworks/IOKit.framework/IOKit", EntryPoint = "IOObjectRelease")]
         static extern int IOObjectRelease (uint o);
 
+        [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFRelease")]
+        static extern void CFRelease (nint cf);
+
         [DllImport("/usr/lib/libSystem.dylib", EntryPoint = "sysctlbyname")]
         internal static extern int sysctlbyname([MarshalAs(UnmanagedType.LPStr)] string property,
                                                           nint output, nint oldLen, nint newp, uint newlen);
@@ -94,13 +97,13 @@ namespace Cyverix.OsxClient.Shared
         }
 
         /// <summary>
-        /// Only the exact output "1" counts as enabled; any other global state, extra whitespace or
-        /// a failed read gives false.
+        /// Global state "1" (on) and "2" (block all incoming connections) count as enabled; "0",
+        /// any other output or a failed read gives false.
         /// </summary>
         public bool IsFirewallEnabled()
         {
             var result = ConsoleExecutor.Execute("defaults", "read /Library/Preferences/com.apple.alf globalstate");
-            if (result != "1") {
+            if (result != "1" && result != "2") {
                 return false;
             }
             return true;
@@ -137,6 +140,8 @@ namespace Cyverix.OsxClient.Shared
                 nint serialNumberAsCFString = IORegistryEntryCreateCFProperty (platformExpert, key.Handle, IntPtr.Zero, 0);
                 if (serialNumberAsCFString != IntPtr.Zero) {
                     serialnumber = NSString.FromHandle(serialNumberAsCFString);
+                    // The Create call hands over ownership of the property.
+                    CFRelease(serialNumberAsCFString);
                 }
                 // The matched service is released only when one was found; a zero handle has
                 // nothing to release.
@@ -189,9 +194,9 @@ namespace Cyverix.OsxClient.Shared
             // Throws if sw_vers output is not a parsable version.
             var version = new Version(GetOSVersionWithoutBuildNo());
 
-            // Anything above 10.14, including 10.14.1, is named by its number rather than a
-            // release name.
-            if (version > new Version("10.14"))
+            // 10.15 and later are named by their number rather than a release name; 10.14.x
+            // point releases are still Mojave.
+            if (version >= new Version("10.15"))
             {
                 return $"macOS {GetOSVersionWithoutBuildNo()}";
             }

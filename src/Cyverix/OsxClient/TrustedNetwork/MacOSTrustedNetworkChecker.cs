@@ -123,9 +123,9 @@ namespace Cyverix.OsxClient.TrustedNetwork
         }
 
         /// <summary>
-        /// Returns the enabled services with their name, id, BSD device name, link state and DNS
-        /// domain name. Returns an empty list when the preferences or the dynamic store cannot be
-        /// created.
+        /// Returns the enabled services that have a device, with their name, id, BSD device name,
+        /// link state and DNS domain name. Returns an empty list when the preferences or the
+        /// dynamic store cannot be created.
         /// </summary>
         private List<ServiceNetworkAdapter> GetAllNetworkServices()
         {
@@ -140,8 +140,7 @@ namespace Cyverix.OsxClient.TrustedNetwork
             IntPtr dynStorePtr = SCDynamicStoreCreate(IntPtr.Zero, appName.Handle, IntPtr.Zero, IntPtr.Zero);
 
             // Both handles are needed, the preferences to list services and the dynamic store to
-            // read live state. When either is zero neither is released, so a lone non-zero handle
-            // is left as is.
+            // read live state.
             if (prefsPtr != IntPtr.Zero && dynStorePtr != IntPtr.Zero)
             {
                 // CopyAll returns services activated and also with no interface (say vpn not active)
@@ -152,8 +151,6 @@ namespace Cyverix.OsxClient.TrustedNetwork
                 {
                     int serviceCount;
 
-                    // With zero services arrayPtr is not released, because the release sits inside
-                    // this branch.
                     if ((serviceCount = CFArrayGetCount(arrayPtr)) > 0)
                     {
                         for (var x = 0; x < serviceCount; x++)
@@ -163,18 +160,19 @@ namespace Cyverix.OsxClient.TrustedNetwork
                             // http://developer.apple.com/library/mac/#documentation/CoreFoundation/Conceptual/CFMemoryMgmt/Concepts/Ownership.html
                             IntPtr netServicePtr = CFArrayGetValueAtIndex(arrayPtr, x);
 
-                            // Disabled services are left out entirely, so they never reach the DNS
-                            // suffix check.
-                            if (SCNetworkServiceGetEnabled(netServicePtr) != 0)
+                            // A service with no interface, such as an inactive VPN, has no device
+                            // name and cannot be active.
+                            IntPtr deviceNamePtr = SCNetworkInterfaceGetBSDName(SCNetworkServiceGetInterface(netServicePtr));
+
+                            // Disabled services and those without a device are left out entirely,
+                            // so they never reach the DNS suffix check.
+                            if (SCNetworkServiceGetEnabled(netServicePtr) != 0 && deviceNamePtr != IntPtr.Zero)
                             {
                                 var netServiceNetAdapter = new ServiceNetworkAdapter();
 
                                 CFString name = new CFString(SCNetworkServiceGetName(netServicePtr));
                                 CFString netServiceId = new CFString(SCNetworkServiceGetServiceID(netServicePtr));
-                                // A service with no interface gives a zero interface, and its
-                                // device name then goes into the state key as it comes out of that
-                                // call.
-                                CFString deviceName = new CFString(SCNetworkInterfaceGetBSDName(SCNetworkServiceGetInterface(netServicePtr)));
+                                CFString deviceName = new CFString(deviceNamePtr);
 
                                 netServiceNetAdapter.Name = name;
                                 netServiceNetAdapter.DeviceName = deviceName;
@@ -234,14 +232,17 @@ namespace Cyverix.OsxClient.TrustedNetwork
                                 serviceNetworkAdapterList.Add(netServiceNetAdapter);
                             }
                         }
-
-                        CFRelease(arrayPtr);
                     }
-                }
 
-                CFRelease(prefsPtr);
-                CFRelease(dynStorePtr);
+                    CFRelease(arrayPtr);
+                }
             }
+
+            // Each handle that was created is released, even when the other one was not.
+            if (prefsPtr != IntPtr.Zero)
+                CFRelease(prefsPtr);
+            if (dynStorePtr != IntPtr.Zero)
+                CFRelease(dynStorePtr);
             return serviceNetworkAdapterList;
         }
     }
