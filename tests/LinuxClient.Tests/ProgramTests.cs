@@ -75,26 +75,20 @@ public class ProgramTests
         Assert.Contains("Using gnome-keyring", TestHost.Finish(process));
     }
 
+    /// <summary>
+    /// Without "login", the "default" collection is used, or else the one a create prompt makes.
+    /// </summary>
     [Fact]
-    public void DesktopModeFallsBackToTheDefaultGnomeCollection()
+    public void DesktopModeFallsBackToTheDefaultGnomeCollectionOrTheOneItsPromptCreated()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(DesktopSocket));
-        var process = TestHost.Start("-t /nonexistent/driver.sock", TestHost.TempDir(),
-            ("DBUS_SESSION_BUS_ADDRESS", SessionBus.WithDefaultCollectionOnly().Address));
-        TestHost.WaitFor(() => File.Exists(DesktopSocket));
-        Syscall.kill(process.Id, Signum.SIGTERM);
-        Assert.Contains("Using gnome-keyring.", TestHost.Finish(process));
-    }
-
-    [Fact]
-    public void DesktopModeUsesTheGnomeCollectionItsPromptCreated()
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(DesktopSocket));
-        var process = TestHost.Start("-t /nonexistent/driver.sock", TestHost.TempDir(),
-            ("DBUS_SESSION_BUS_ADDRESS", SessionBus.WithSecretServiceThatCreatesACollection().Address));
-        TestHost.WaitFor(() => File.Exists(DesktopSocket));
-        Syscall.kill(process.Id, Signum.SIGTERM);
-        Assert.Contains("Using gnome-keyring.", TestHost.Finish(process));
+        foreach (var bus in new[] { SessionBus.WithDefaultCollectionOnly(), SessionBus.WithSecretServiceThatCreatesACollection() })
+        {
+            var process = TestHost.Start("-t /nonexistent/driver.sock", TestHost.TempDir(), ("DBUS_SESSION_BUS_ADDRESS", bus.Address));
+            TestHost.WaitFor(() => File.Exists(DesktopSocket));
+            Syscall.kill(process.Id, Signum.SIGTERM);
+            Assert.Contains("Using gnome-keyring.", TestHost.Finish(process));
+        }
     }
 
     [Fact]
