@@ -59,9 +59,9 @@ internal class LinuxServiceSettingsManager : ServiceSettingsManager, ISettingsMa
 
         // Check to see if the cert is stored on the filesystem
         var certificatePath =
-            _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier, "AuthenticationCertificatePath");
+            _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier, FileConfigurator.AuthenticationCertificatePathIdentifier);
         var certificatePassword =
-            _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier, "AuthenticationCertificatePassword");
+            _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier, FileConfigurator.AuthenticationCertificatePasswordIdentifier);
         // Without a path there is nothing to read, so no certificate is reported; a null or empty
         // password alone does not stop the read.
         if (string.IsNullOrEmpty(certificatePath))

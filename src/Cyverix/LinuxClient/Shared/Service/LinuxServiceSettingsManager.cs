@@ -54,8 +54,8 @@ namespace Cyverix.LinuxClient.Shared.Service
                 }
             }
 
-            var certPath = _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier, "AuthenticationCertificatePath");
-            var certPassword = _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier, "AuthenticationCertificatePassword");
+            var certPath = _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier, FileConfigurator.AuthenticationCertificatePathIdentifier);
+            var certPassword = _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier, FileConfigurator.AuthenticationCertificatePasswordIdentifier);
             if (string.IsNullOrEmpty(certPath))
                 return null;
 
