@@ -28,21 +28,21 @@ internal static class Program
         var logLevel = settings.LogLevel;
         // A --loglevel value, matched case-insensitively, overrides the stored level; an absent or
         // unknown value keeps the stored one.
-        var logLevelParsed = Enum.TryParse(options.LogLevel, true, out global::Shared.Debug.LogLevel loggerPars);
-        var loggingLevel = logLevelParsed ? loggerPars : logLevel;
+        var logLevelParsed = Enum.TryParse(options.LogLevel, true, out global::Shared.Debug.LogLevel parsedLogLevel);
+        var loggingLevel = logLevelParsed ? parsedLogLevel : logLevel;
         var loggers = new global::Shared.Debug.CompositeLogger([]);
         
         if (settings.IsLogToFile)
         {
             // The system log directory is used only in service mode without the connector flag;
             // every other mode logs under the home directory.
-            var stdoutLogger = new global::Shared.Debug.FileLog("/var/log/evsatix-headless", "headless");
+            var fileLogger = new global::Shared.Debug.FileLog("/var/log/evsatix-headless", "headless");
             if (!options.RunAsService || options.RunAsConnector)
             {
                 // If runned from GUI, then log to homedir
-                stdoutLogger = new global::Shared.Debug.FileLog(Path.Combine(Constants.HomeDir, ".evsatix", "log"), "log");
+                fileLogger = new global::Shared.Debug.FileLog(Path.Combine(Constants.HomeDir, ".evsatix", "log"), "log");
             }
-            loggers.Add(stdoutLogger);
+            loggers.Add(fileLogger);
         }
         
         if (settings.IsLogToConsole)

@@ -52,8 +52,8 @@ namespace Cyverix.LinuxClient.CredentialStorage
             {
                 var secretKeyring = Connection.Session.CreateProxy<secrets.DBus.IService>(ServiceName, new ObjectPath("/org/freedesktop/secrets"));
                 var lsk = new LibSecretKeyring(applicationName, secretKeyring);
-                var collectionPath = lsk.GetUserKeyringAsync().Result;
-                if (collectionPath is null)
+                var collection = lsk.GetUserKeyringAsync().Result;
+                if (collection is null)
                 {
                     keyring = null;
                     return false; 
@@ -85,8 +85,7 @@ namespace Cyverix.LinuxClient.CredentialStorage
         {
             Log.Debug($"Searching for item with schema: {schema} id: {id} and type: {type}");
             var searchAttributes = new Dictionary<string, string> { { "xdg:schema", schema }, { "id", id }, { "type", type } };
-            var result = await secrets.SearchItemsAsync(searchAttributes);
-            var (unlocked, locked) = result;
+            var (unlocked, locked) = await secrets.SearchItemsAsync(searchAttributes);
 
             if (locked.Length != 0)
             {
@@ -94,11 +93,11 @@ namespace Cyverix.LinuxClient.CredentialStorage
 
                 // UnlockAsync returns the paths it could unlock without interaction, plus a prompt
                 // path for when user input is needed.
-                var (unlockedCollectionPath, promptPath) = await secrets.UnlockAsync(locked);
+                var (unlockedItemPaths, promptPath) = await secrets.UnlockAsync(locked);
                 // Only the first unlocked path is used, since the body returns on its first pass.
-                foreach (var _ in unlockedCollectionPath)
+                foreach (var _ in unlockedItemPaths)
                 {
-                    return Connection.Session.CreateProxy<secrets.DBus.IItem>(ServiceName, unlockedCollectionPath.First());
+                    return Connection.Session.CreateProxy<secrets.DBus.IItem>(ServiceName, unlockedItemPaths.First());
                 }
                 Log.Debug("Keychain: try show unlock prompt");
 
@@ -308,9 +307,9 @@ namespace Cyverix.LinuxClient.CredentialStorage
                     Log.Debug("Trying 'default' instead.");
                     return await GetKeyringAsync("default");
                 }
-                catch (DBusException exception2)
+                catch (DBusException defaultException)
                 {
-                    Log.Debug($"'default' also failed. {exception2.Message}");
+                    Log.Debug($"'default' also failed. {defaultException.Message}");
 
                     var properties = new Dictionary<string, object>
                     {
@@ -441,14 +440,14 @@ namespace Cyverix.LinuxClient.CredentialStorage
             if (locked.Length != 0)
             {
                 Log.Debug($"Found {locked.Length} locked items in keychain, will try to unlock.");
-                var (unlockedCollectionPath, promptPath) = await secrets.UnlockAsync(locked);
-                foreach (var path in unlockedCollectionPath)
+                var (unlockedItemPaths, promptPath) = await secrets.UnlockAsync(locked);
+                foreach (var path in unlockedItemPaths)
                 {
                     var item = Connection.Session.CreateProxy<secrets.DBus.IItem>(ServiceName, path);
                     items.Add(item);
                 }
 
-                if (unlockedCollectionPath.Length == 0)
+                if (unlockedItemPaths.Length == 0)
                 {
                     Log.Debug("Keychain: try show unlock prompt");
                     var prompt = Connection.Session.CreateProxy<ISecretPrompt>(ServiceName, promptPath);

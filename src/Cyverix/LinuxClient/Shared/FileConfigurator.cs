@@ -82,8 +82,8 @@ namespace Cyverix.LinuxClient.Shared
         /// </summary>
         public int ReadInt(string section, string key, int defaultValue)
         {
-            string s = Read(section, key);
-            if (string.IsNullOrEmpty(s) || !int.TryParse(s, out var result))
+            string value = Read(section, key);
+            if (string.IsNullOrEmpty(value) || !int.TryParse(value, out var result))
             {
                 return defaultValue;
             }

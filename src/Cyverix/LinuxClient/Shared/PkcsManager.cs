@@ -91,8 +91,8 @@ namespace Cyverix.LinuxClient.Shared
         private static List<PkcsKey> GetKeys(ISession session)
         {
             List<PkcsKey> foundKeys = new List<PkcsKey>();
-            IObjectAttribute oa = session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY);
-            foreach (var objectHandle in session.FindAllObjects(new List<IObjectAttribute>() { oa }))
+            IObjectAttribute classAttribute = session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY);
+            foreach (var objectHandle in session.FindAllObjects(new List<IObjectAttribute>() { classAttribute }))
             {
                 List<CKA> requiredAttributes = new List<CKA>();
                 requiredAttributes.Add(CKA.CKA_ID);
@@ -104,12 +104,12 @@ namespace Cyverix.LinuxClient.Shared
 
                 // Modulus and exponent are read in a second call, apart from the first attribute
                 // list, which is always read.
-                List<CKA> requiredAttributes1 = new List<CKA>();
-                requiredAttributes1.Add(CKA.CKA_MODULUS);
-                requiredAttributes1.Add(CKA.CKA_PUBLIC_EXPONENT);
+                List<CKA> publicKeyAttributes = new List<CKA>();
+                publicKeyAttributes.Add(CKA.CKA_MODULUS);
+                publicKeyAttributes.Add(CKA.CKA_PUBLIC_EXPONENT);
 
-                List<IObjectAttribute> foundKey1 = session.GetAttributeValue(objectHandle,
-                    requiredAttributes1);
+                List<IObjectAttribute> foundPublicKey = session.GetAttributeValue(objectHandle,
+                    publicKeyAttributes);
 
                 string ckaId = ConvertUtils.BytesToHexString(foundKey[0].GetValueAsByteArray());
                 string ckaLabel = foundKey[1].GetValueAsString();
@@ -125,8 +125,8 @@ namespace Cyverix.LinuxClient.Shared
                 // with null Modulus and Exponent.
                 if (foundKey[2].GetValueAsUlong() == Convert.ToUInt64(CKK.CKK_RSA))
                 {
-                    byte[] modulus = foundKey1[0].GetValueAsByteArray();
-                    byte[] exponent = foundKey1[1].GetValueAsByteArray();
+                    byte[] modulus = foundPublicKey[0].GetValueAsByteArray();
+                    byte[] exponent = foundPublicKey[1].GetValueAsByteArray();
 
                     RSAParameters publicKey = new RSAParameters()
                     {

@@ -26,7 +26,7 @@ public class SettingsManager : ISettingsManager
     private const string FirstStartPref = "firstStartPref";
     private const string UserApprovalPref = "userApprovalPref";
     private const string AutoSamlPref = "autoSAMLPref";
-    private const string HasPendingVersionUpdateRef = "hasPendingVersionUpdate";
+    private const string HasPendingVersionUpdatePref = "hasPendingVersionUpdate";
     private const string ProfilePref = "profilePref";
     private const string ProfilesControlledByAdminCollectivesPref = "profilesControlledByAdminCollectivesPref";
     private const string ScriptsDisabledPref = "scriptsDisabledPref";
@@ -265,8 +265,8 @@ public class SettingsManager : ISettingsManager
 
     public bool HasPendingVersionUpdate
     {
-        get => _userSettings.GetBoolean(HasPendingVersionUpdateRef, false);
-        set => _userSettings.SetBoolean(HasPendingVersionUpdateRef, value);
+        get => _userSettings.GetBoolean(HasPendingVersionUpdatePref, false);
+        set => _userSettings.SetBoolean(HasPendingVersionUpdatePref, value);
     }
 
     public string ConfirmedMessageOfTheDay

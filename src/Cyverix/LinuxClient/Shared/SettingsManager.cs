@@ -26,7 +26,7 @@ namespace Cyverix.LinuxClient.Shared
 		private const string FirstStartPref = "firstStartPref";
 		private const string UserApprovalPref = "userApprovalPref";
 		private const string AutoSamlPref = "autoSAMLPref";
-		private const string HasPendingVersionUpdateRef = "hasPendingVersionUpdate";
+		private const string HasPendingVersionUpdatePref = "hasPendingVersionUpdate";
 		private const string ProfilePref = "profilePref";
 		private const string ProfilesControlledByAdminCollectivesPref = "profilesControlledByAdminCollectivesPref";
 		private const string ScriptsDisabledPref = "scriptsDisabledPref";
@@ -159,12 +159,12 @@ namespace Cyverix.LinuxClient.Shared
 			 set
 			 {
 				 // Null is stored as "", which the getter maps back to null.
-				 var value1 = "";
+				 var url = "";
 				 if (value != null)
 				 {
-					 value1 = value.ToString();
+					 url = value.ToString();
 				 }
-				 _userSettings.SetValue(ControllerUrlPref, value1);
+				 _userSettings.SetValue(ControllerUrlPref, url);
 			 }
 		}
 		public IReadOnlyList<string> ProfilesControlledByAdminCollectives
@@ -229,8 +229,8 @@ namespace Cyverix.LinuxClient.Shared
 		public static string PkcsLibrary => GetPkcs11LibraryPath();
 		public bool HasPendingVersionUpdate
 		{
-			get => _userSettings.GetBoolean(HasPendingVersionUpdateRef, false); 
-			set => _userSettings.SetBoolean(HasPendingVersionUpdateRef, value);
+			get => _userSettings.GetBoolean(HasPendingVersionUpdatePref, false); 
+			set => _userSettings.SetBoolean(HasPendingVersionUpdatePref, value);
 		}
 		public string ConfirmedMessageOfTheDay 
 		{ 

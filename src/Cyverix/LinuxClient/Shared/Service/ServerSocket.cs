@@ -64,8 +64,8 @@ namespace Cyverix.LinuxClient.Shared.Service
             Socket socket = (Socket)ar.AsyncState;
             try
             {
-                Socket socket2 = socket.EndAccept(ar);
-                SocketCommunication socketCommunication = new SocketCommunication(socket2, "Server connection");
+                Socket clientSocket = socket.EndAccept(ar);
+                SocketCommunication socketCommunication = new SocketCommunication(clientSocket, "Server connection");
                 try
                 {
                     this.OnConnectionOpen?.Invoke(socketCommunication);

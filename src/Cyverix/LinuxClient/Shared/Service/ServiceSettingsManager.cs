@@ -27,11 +27,11 @@ namespace Cyverix.LinuxClient.Shared.Service
         {
             get
             {
-                int num = _fileConfigurator.ReadInt(FileConfigurator.SettingsSectionIdentifier,
+                int runScriptTimeout = _fileConfigurator.ReadInt(FileConfigurator.SettingsSectionIdentifier,
                     FileConfigurator.RunScriptTimeOutIdentifier,
                     global::Shared.Client.TimeoutSettings.DefaultTimeouts.RunScriptTimeout);
                 // Only the script run timeout is configurable; the other timeout values are fixed.
-                return new global::Shared.Client.TimeoutSettings(25, 10, 100, num, 5000, 300000);
+                return new global::Shared.Client.TimeoutSettings(25, 10, 100, runScriptTimeout, 5000, 300000);
             }
         }
 
@@ -39,15 +39,15 @@ namespace Cyverix.LinuxClient.Shared.Service
         {
             get
             {
-                string s = _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier,
+                string controllerUrl = _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier,
                     FileConfigurator.ControllerUrlIdentifier);
                 // Missing, empty or non-absolute URLs all yield null rather than an exception.
-                if (string.IsNullOrEmpty(s))
+                if (string.IsNullOrEmpty(controllerUrl))
                 {
                     return null;
                 }
 
-                if (Uri.TryCreate(s, UriKind.Absolute, out var result))
+                if (Uri.TryCreate(controllerUrl, UriKind.Absolute, out var result))
                 {
                     return result;
                 }
@@ -145,11 +145,11 @@ namespace Cyverix.LinuxClient.Shared.Service
             string path = _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier,
                 FileConfigurator.PasswordScriptPathIdentifier);
 
-            string text = null;
+            string password = null;
             // A script path takes precedence: when set, the Password key is ignored.
             if (string.IsNullOrWhiteSpace(path))
             {
-                text = _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier,
+                password = _fileConfigurator.Read(FileConfigurator.CredentialsSectionIdentifier,
                     FileConfigurator.PasswordIdentifier);
             }
             else
@@ -163,17 +163,17 @@ namespace Cyverix.LinuxClient.Shared.Service
                 }
 
                 // The script's output is used as the password; the run is limited to 5000 ms.
-                text = ProcessExecution.RunProcessAndGetOutput(path, "", null, 5000, true);
+                password = ProcessExecution.RunProcessAndGetOutput(path, "", null, 5000, true);
             }
 
             // Null is returned unless both the username and the password are non-blank, with
             // whitespace-only counting as blank.
-            if (string.IsNullOrWhiteSpace(username) || string.IsNullOrWhiteSpace(text))
+            if (string.IsNullOrWhiteSpace(username) || string.IsNullOrWhiteSpace(password))
             {
                 return null;
             }
 
-            return new Credentials(username, text);
+            return new Credentials(username, password);
         }
 
         public virtual SecureCertificate GetAuthenticationCert()
