@@ -18,8 +18,6 @@ namespace Cyverix.OsxClient.Proxy
         public MacOsProxyConfig() : base()
         {
             _networkServicesProxyConfig = new Dictionary<string, OsProxyConfig>();
-            // Clearing a freshly created dictionary has no effect.
-            _networkServicesProxyConfig.Clear();
         }
 
         public Dictionary<string, OsProxyConfig> NetworkServicesProxyConfig { get => _networkServicesProxyConfig; }
@@ -40,16 +38,16 @@ namespace Cyverix.OsxClient.Proxy
                 {
                     // If Automatic PAC Script is enabled on this interface, just use that URL
                     // Backup, modify and restore settings to avoid create a new get and set methods only to PAC script URL
-                    var pac_url = AutoConfigUrl;
-                    var pac_isE = IsAutoConfigUrlEnabled;
+                    var previousAutoConfigUrl = AutoConfigUrl;
+                    var previousIsAutoConfigUrlEnabled = IsAutoConfigUrlEnabled;
                     AutoConfigUrl = networkServiceProxyConfig.Value.AutoConfigUrl;
                     IsAutoConfigUrlEnabled = networkServiceProxyConfig.Value.IsAutoConfigUrlEnabled;
                     // The base script is built from the base AutoConfigUrl and
                     // IsAutoConfigUrlEnabled, so these are swapped in for the call and restored
                     // afterwards.
                     pacScript += base.GetProxyAutoConfigScript();
-                    AutoConfigUrl = pac_url;
-                    IsAutoConfigUrlEnabled = pac_isE;
+                    AutoConfigUrl = previousAutoConfigUrl;
+                    IsAutoConfigUrlEnabled = previousIsAutoConfigUrlEnabled;
                 }
                 else
                 {
@@ -189,27 +187,27 @@ namespace Cyverix.OsxClient.Proxy
             OsProxyConfig config = new OsProxyConfig();
             try
             {
-                ProcessStartInfo proc_info = new ProcessStartInfo("/bin/bash")
+                ProcessStartInfo processStartInfo = new ProcessStartInfo("/bin/bash")
                 { 
                     RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = false 
                 };
 
-                using Process NetworkProcess = new Process()
+                using Process networkProcess = new Process()
                 {
-                    StartInfo = proc_info
+                    StartInfo = processStartInfo
                 };
 
-                NetworkProcess.StartInfo.Arguments = "-c \"networksetup -getproxyautodiscovery \\\"" + ShellEscape(service) + "\\\"\"";
-                NetworkProcess.Start();
+                networkProcess.StartInfo.Arguments = "-c \"networksetup -getproxyautodiscovery \\\"" + ShellEscape(service) + "\\\"\"";
+                networkProcess.Start();
                 // Here output is read only after the wait. With large output the pipe could fill
                 // before exit.
-                NetworkProcess.WaitForExit();
+                networkProcess.WaitForExit();
 
-                if (NetworkProcess.ExitCode == 0)
+                if (networkProcess.ExitCode == 0)
                 {
                     // The output is split on ':' and the value is the text right after the first
                     // colon, so "Auto Proxy Discovery: On" gives "On".
-                    string[] networkGetResult = NetworkProcess.StandardOutput.ReadToEnd().Split(':');
+                    string[] networkGetResult = networkProcess.StandardOutput.ReadToEnd().Split(':');
                     if ((networkGetResult.Length > 1) && (networkGetResult[0].Trim() == "Auto Proxy Discovery"))
                     {
                         config.IsAutoDetectSettingsEnabled = (networkGetResult[1].Trim() == "On");
@@ -217,18 +215,18 @@ namespace Cyverix.OsxClient.Proxy
                 }
                 else
                 {
-                    Log.Warn("Error when trying to get current proxy auto discovery settings for network service " + service + " - " + NetworkProcess.StandardOutput.ReadToEnd());
+                    Log.Warn("Error when trying to get current proxy auto discovery settings for network service " + service + " - " + networkProcess.StandardOutput.ReadToEnd());
                 }
 
-                NetworkProcess.StartInfo.Arguments = "-c \"networksetup -getautoproxyurl \\\"" + ShellEscape(service) + "\\\"\"";
-                NetworkProcess.Start();
-                NetworkProcess.WaitForExit();
+                networkProcess.StartInfo.Arguments = "-c \"networksetup -getautoproxyurl \\\"" + ShellEscape(service) + "\\\"\"";
+                networkProcess.Start();
+                networkProcess.WaitForExit();
 
-                if (NetworkProcess.ExitCode == 0)
+                if (networkProcess.ExitCode == 0)
                 {
                     string[] networkGetResult;
 
-                    foreach (string line in NetworkProcess.StandardOutput.ReadToEnd().Split('\n'))
+                    foreach (string line in networkProcess.StandardOutput.ReadToEnd().Split('\n'))
                     {
                         // Split at the first colon only, so a URL keeps its scheme separator.
                         networkGetResult = line.Split(':', 2);
@@ -243,59 +241,59 @@ namespace Cyverix.OsxClient.Proxy
                 }
                 else
                 {
-                    Log.Warn("Error when trying to get current PAC script proxy settings for network service " + service + " - " + NetworkProcess.StandardOutput.ReadToEnd());
+                    Log.Warn("Error when trying to get current PAC script proxy settings for network service " + service + " - " + networkProcess.StandardOutput.ReadToEnd());
                 }
 
-                NetworkProcess.StartInfo.Arguments = "-c \"networksetup -getwebproxy \\\"" + ShellEscape(service) + "\\\"\"";
-                NetworkProcess.Start();
-                NetworkProcess.WaitForExit();
+                networkProcess.StartInfo.Arguments = "-c \"networksetup -getwebproxy \\\"" + ShellEscape(service) + "\\\"\"";
+                networkProcess.Start();
+                networkProcess.WaitForExit();
 
-                if (NetworkProcess.ExitCode == 0)
+                if (networkProcess.ExitCode == 0)
                 {
-                    config.HttpProxy = ParseProxySettings(NetworkProcess.StandardOutput.ReadToEnd());
-                }
-                else
-                {
-                    Log.Warn("Error when trying to get current HTTP proxy settings for network service " + service + " - " + NetworkProcess.StandardOutput.ReadToEnd());
-                }
-
-                NetworkProcess.StartInfo.Arguments = "-c \"networksetup -getsecurewebproxy \\\"" + ShellEscape(service) + "\\\"\"";
-                NetworkProcess.Start();
-                NetworkProcess.WaitForExit();
-
-                if (NetworkProcess.ExitCode == 0)
-                {
-                    config.HttpsProxy = ParseProxySettings(NetworkProcess.StandardOutput.ReadToEnd());
+                    config.HttpProxy = ParseProxySettings(networkProcess.StandardOutput.ReadToEnd());
                 }
                 else
                 {
-                    Log.Warn("Error when trying to get current HTTPS proxy settings for network service " + service + " - " + NetworkProcess.StandardOutput.ReadToEnd());
+                    Log.Warn("Error when trying to get current HTTP proxy settings for network service " + service + " - " + networkProcess.StandardOutput.ReadToEnd());
                 }
 
-                NetworkProcess.StartInfo.Arguments = "-c \"networksetup -getftpproxy \\\"" + ShellEscape(service) + "\\\"\"";
-                NetworkProcess.Start();
-                NetworkProcess.WaitForExit();
+                networkProcess.StartInfo.Arguments = "-c \"networksetup -getsecurewebproxy \\\"" + ShellEscape(service) + "\\\"\"";
+                networkProcess.Start();
+                networkProcess.WaitForExit();
 
-                if (NetworkProcess.ExitCode == 0)
+                if (networkProcess.ExitCode == 0)
                 {
-                    config.FtpProxy = ParseProxySettings(NetworkProcess.StandardOutput.ReadToEnd());
-                }
-                else
-                {
-                    Log.Warn("Error when trying to get current FTP proxy settings for network service " + service + " - " + NetworkProcess.StandardOutput.ReadToEnd());
-                }
-
-                NetworkProcess.StartInfo.Arguments = "-c \"networksetup -getsocksfirewallproxy \\\"" + ShellEscape(service) + "\\\"\"";
-                NetworkProcess.Start();
-                NetworkProcess.WaitForExit();
-
-                if (NetworkProcess.ExitCode == 0)
-                {
-                    config.SocksProxy = ParseProxySettings(NetworkProcess.StandardOutput.ReadToEnd());
+                    config.HttpsProxy = ParseProxySettings(networkProcess.StandardOutput.ReadToEnd());
                 }
                 else
                 {
-                    Log.Warn("Error when trying to get current SOCKS proxy settings for network service " + service + " - " + NetworkProcess.StandardOutput.ReadToEnd());
+                    Log.Warn("Error when trying to get current HTTPS proxy settings for network service " + service + " - " + networkProcess.StandardOutput.ReadToEnd());
+                }
+
+                networkProcess.StartInfo.Arguments = "-c \"networksetup -getftpproxy \\\"" + ShellEscape(service) + "\\\"\"";
+                networkProcess.Start();
+                networkProcess.WaitForExit();
+
+                if (networkProcess.ExitCode == 0)
+                {
+                    config.FtpProxy = ParseProxySettings(networkProcess.StandardOutput.ReadToEnd());
+                }
+                else
+                {
+                    Log.Warn("Error when trying to get current FTP proxy settings for network service " + service + " - " + networkProcess.StandardOutput.ReadToEnd());
+                }
+
+                networkProcess.StartInfo.Arguments = "-c \"networksetup -getsocksfirewallproxy \\\"" + ShellEscape(service) + "\\\"\"";
+                networkProcess.Start();
+                networkProcess.WaitForExit();
+
+                if (networkProcess.ExitCode == 0)
+                {
+                    config.SocksProxy = ParseProxySettings(networkProcess.StandardOutput.ReadToEnd());
+                }
+                else
+                {
+                    Log.Warn("Error when trying to get current SOCKS proxy settings for network service " + service + " - " + networkProcess.StandardOutput.ReadToEnd());
                 }
 
             }
@@ -316,14 +314,14 @@ namespace Cyverix.OsxClient.Proxy
             {
                 var networkSet = "";
 
-                ProcessStartInfo proc_info = new ProcessStartInfo("/bin/bash")
+                ProcessStartInfo processStartInfo = new ProcessStartInfo("/bin/bash")
                 {
                     RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = false
                 };
 
                 using Process networkProcess = new Process()
                 {
-                    StartInfo = proc_info
+                    StartInfo = processStartInfo
                 };
 
                 networkSet = config.IsAutoDetectSettingsEnabled ? "on" : "off"; // Auto PROXY detection

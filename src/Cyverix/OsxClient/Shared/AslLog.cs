@@ -10,17 +10,17 @@ namespace Cyverix.OsxClient.Shared
     /// </summary>
     public class AslLog : ILogTarget
     {
-        [DllImport("/usr/lib/system/libsystem_asl.dylib")]
+        [DllImport(SystemLibrary)]
         private static extern int asl_log (IntPtr handle, IntPtr msgHandle, int level, string format, string message);
-        [DllImport("/usr/lib/system/libsystem_asl.dylib")]
+        [DllImport(SystemLibrary)]
         private static extern int asl_log_message (int level, string format);
-        [DllImport("/usr/lib/system/libsystem_asl.dylib")]
+        [DllImport(SystemLibrary)]
         private static extern IntPtr asl_open (string ident, string facility, Option options);
-        [DllImport("/usr/lib/system/libsystem_asl.dylib")]
+        [DllImport(SystemLibrary)]
         private static extern IntPtr asl_new (uint type);
-        [DllImport("/usr/lib/system/libsystem_asl.dylib")]
+        [DllImport(SystemLibrary)]
         private static extern int asl_set (IntPtr handle, string key, string value);
-        [DllImport("eldemex_apple_log", EntryPoint="unified_log")]
+        [DllImport(CustomLogLibrary, EntryPoint="unified_log")]
         private static extern void unified_log (int level, string message);
 
         private const string SystemLibrary = "/usr/lib/system/libsystem_asl.dylib";
@@ -79,7 +79,7 @@ namespace Cyverix.OsxClient.Shared
                 _handle = asl_open(APP_NAME, APP_IDENTIFIER, Option.NoDelay);
                 _message = asl_new((uint)MessageOption.ASL_TYPE_MSG);
                 // ReadUID -1 lets any user read the messages.
-                var set = asl_set(_message, ASL_KEY_READ_UID, "-1");
+                asl_set(_message, ASL_KEY_READ_UID, "-1");
             }
         }
 

@@ -78,7 +78,7 @@ namespace Cyverix.OsxClient.Shared
         private SecStatusCode UpdateOrAddRecord(SecRecord record)
         {
             SecStatusCode keychainError;
-            var oldRecord = SecKeyChain.QueryAsRecord(record, out keychainError);
+            SecKeyChain.QueryAsRecord(record, out keychainError);
             if (keychainError == SecStatusCode.Success)
             {
                 return SecKeyChain.Update(record, new SecRecord(SecKind.InternetPassword) { ValueData = record.ValueData });

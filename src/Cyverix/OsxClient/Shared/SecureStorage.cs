@@ -79,7 +79,7 @@ namespace Cyverix.OsxClient.Shared
             }
             else
             {
-                _keychain.SetPassword(name, value ?? string.Empty, comment: comment, description: description);
+                _keychain.SetPassword(name, value, comment: comment, description: description);
             }
         }
 
@@ -195,8 +195,8 @@ namespace Cyverix.OsxClient.Shared
                 var trust = new SecTrust(certificate, policy);
                 // Unspecified and Proceed both count as trusted. Any other result, or an
                 // exception, gives false. Bad base64 throws before the try block.
-                var result = (int) trust.Evaluate();
-                if (result == (int) SecTrustResult.Unspecified || result == (int) SecTrustResult.Proceed)
+                var result = trust.Evaluate();
+                if (result == SecTrustResult.Unspecified || result == SecTrustResult.Proceed)
                 {
                     return true;
                 }

@@ -16,16 +16,16 @@ namespace Cyverix.OsxClient.Shared
     /// </summary>
     public class SystemInfo : ISystemInformationProvider
     {
-        [DllImport("/System/Library/Frameworks/IOKit.framework/IOKit", EntryPoint = "IOServiceGetMatchingService")]
+        [DllImport(iokit, EntryPoint = "IOServiceGetMatchingService")]
         static extern uint IOServiceGetMatchingService(uint masterPort, nint matching);
 
-        [DllImport("/System/Library/Frameworks/IOKit.framework/IOKit", EntryPoint = "IOServiceMatching")]
+        [DllImport(iokit, EntryPoint = "IOServiceMatching")]
         static extern nint IOServiceMatching(string s);
 
-        [DllImport("/System/Library/Frameworks/IOKit.framework/IOKit", EntryPoint = "IORegistryEntryCreateCFProperty")]
+        [DllImport(iokit, EntryPoint = "IORegistryEntryCreateCFProperty")]
         static extern nint IORegistryEntryCreateCFProperty(uint entry, nint key, nint allocator, uint options);
 
-        [DllImport("/System/Library/Frameworks/IOKit.framework/IOKit", EntryPoint = "IOObjectRelease")]
+        [DllImport(iokit, EntryPoint = "IOObjectRelease")]
         static extern int IOObjectRelease (uint o);
 
         [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", EntryPoint = "CFRelease")]
@@ -59,7 +59,7 @@ namespace Cyverix.OsxClient.Shared
                     "osx",
                     GetOSVersion(),
                     "desktop",
-                    @is64Bit ? "x64" : "x86",
+                    is64Bit ? "x64" : "x86",
                     DeviceInfo.MachineName
                 );
             }
@@ -156,11 +156,11 @@ namespace Cyverix.OsxClient.Shared
         /// </summary>
         private static string GetSystemProperty(string property)
         {
-            nint intPtr = Marshal.AllocHGlobal(4);
-            sysctlbyname(property, IntPtr.Zero, intPtr, IntPtr.Zero, 0);
-            nint strPtr = Marshal.AllocHGlobal(Marshal.ReadInt32(intPtr));
+            nint lengthPtr = Marshal.AllocHGlobal(4);
+            sysctlbyname(property, IntPtr.Zero, lengthPtr, IntPtr.Zero, 0);
+            nint strPtr = Marshal.AllocHGlobal(Marshal.ReadInt32(lengthPtr));
 
-            sysctlbyname(property, strPtr, intPtr, IntPtr.Zero, 0);
+            sysctlbyname(property, strPtr, lengthPtr, IntPtr.Zero, 0);
             return Marshal.PtrToStringAnsi(strPtr);
         }
 
