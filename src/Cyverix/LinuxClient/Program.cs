@@ -49,7 +49,7 @@ internal static class Program
         {
             // A valid true/false in EVSATIX_LOG_TIMESTAMPS decides timestamps; otherwise
             // timestamps are shown only when not running as a service.
-            loggers.Add(Boolean.TryParse(Environment.GetEnvironmentVariable("EVSATIX_LOG_TIMESTAMPS"), out var useTimestamps)
+            loggers.Add(Boolean.TryParse(Environment.GetEnvironmentVariable(global::Shared.Unix.Headless.HeadlessConstants.LogTimestamps), out var useTimestamps)
                 ? new global::Shared.Debug.ConsoleLog(useTimestamps, false)
                 : new global::Shared.Debug.ConsoleLog(!options.RunAsService, false));
         }

@@ -1,5 +1,5 @@
 using Shared.Debug;
-using Shared.Client.Logic .Components.AutoUpdate;
+using Shared.Client.Logic.Components.AutoUpdate;
 
 namespace Cyverix.LinuxClient.Shared;
 
